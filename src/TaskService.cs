@@ -1,0 +1,1901 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics.CodeAnalysis;
+using System.Linq;
+using AutoMapper;
+using SqlSugar;
+using StackExchange.Profiling.Internal;
+using DORDEBEX_Comm.Http;
+using DORDEBEX_Common.Log;
+using DORDEBEXWCS_Common;
+using DORDEBEXWCS_Common.TaskEnum;
+using DORDEBEXWCS_Core;
+using DORDEBEXWCS_Core.BaseServices;
+using DORDEBEXWCS_Core.Helper;
+using DORDEBEXWCS_Core.Utilities;
+using DORDEBEXWCS_DTO.TaskInfo;
+using DORDEBEXWCS_ITaskInfoRepository;
+using DORDEBEXWCS_ITaskInfoService;
+using DORDEBEXWCS_ISystemServices;
+using DORDEBEXWCS_Model.Models;
+using DORDEBEXWCS_QuartzJob;
+using DORDEBEXWCS_QuartzJob.DTO;
+using DORDEBEXWCS_QuartzJob.Models;
+using DORDEBEXWCS_QuartzJob.Repository;
+using DORDEBEXWCS_QuartzJob.Service;
+using AGVStation = DORDEBEXWCS_Model.Models.AGVStation;
+using EquipmentStatus = DORDEBEXWCS_Model.Models.EquipmentStatus;
+
+namespace DalreVan
+{
+    public class TaskService : ServiceBase<Dt_Task, ITaskRepository>, ITaskService
+    {
+
+        private readonly IRouterService _routerService;
+        private readonly IRouterRepository _routerRepository;
+        private readonly ITaskExecuteDetailService _taskExecuteDetailService;
+        private readonly ITaskExecuteDetailRepository _taskExecuteDetailRepository;
+        private readonly ITask_HtyService _task_HtyService;
+        private readonly IMapper _mapper;
+        private readonly IEquipmentStatusService _equipmentStatus;
+        private readonly IAgvStationService _gvStationService;
+
+
+
+        public Dictionary<string, OrderByType> TaskOrderBy
+        {
+            get
+            {
+                return _taskOrderBy;
+
+            }
+            set
+            { _taskOrderBy = value; }
+        }
+
+
+
+        public List<int> TaskInboundTypes => TaskEnumHelper.GetEnumIndexList(typeof(TaskInboundTypeEnum));
+        public List<int> TaskOutboundTypes => TaskEnumHelper.GetEnumIndexList(typeof(TaskOutboundTypeEnum));
+
+
+        /// <summary>
+        /// Every queue query below sorts by these keys: lower Grade first, then oldest first.
+        /// </summary>
+        private Dictionary<string, OrderByType> _taskOrderBy = new()
+        {
+            { "Grade", OrderByType.Asc },                  //优先级字段升序
+            { "CreateDate", OrderByType.Asc }              //创建时间升序
+        };
+        /// <summary>
+        /// The upstream base address and endpoint paths are read once per service instance from
+        /// configuration. Calls below concatenate base and path.
+        /// </summary>
+        public string urlLanJianWCSAPI = AppSettings.Configuration["urlLanJianWCSAPI"];
+        public string LanJianStkRunStatus = AppSettings.Configuration["LanJianStkRunStatus"];
+        public string LanJiantaskResult = AppSettings.Configuration["LanJiantaskResult"];
+
+
+
+        /// <summary>
+        /// 构造函数
+        /// </summary>
+        /// <param name="BaseDal"></param>
+        /// <param name="routerService"></param>
+        /// <param name="taskExecuteDetailService"></param>
+        /// <param name="taskExecuteDetailRepository"></param>
+        /// <param name="mapper"></param>
+        /// <param name="task_HtyService"></param>
+        /// <param name="routerRepository"></param>
+        /// <param name="equipmentStatus"></param>
+        /// <param name="agvStationService"></param>
+        public TaskService(ITaskRepository BaseDal,
+            IRouterService routerService,
+            ITaskExecuteDetailService taskExecuteDetailService,
+            ITaskExecuteDetailRepository taskExecuteDetailRepository,
+            IMapper mapper,
+            ITask_HtyService task_HtyService,
+            IRouterRepository routerRepository,
+            IEquipmentStatusService equipmentStatus,
+            IAgvStationService agvStationService
+            ) : base(BaseDal)
+        {
+            _routerService = routerService;
+            _taskExecuteDetailService = taskExecuteDetailService;
+            _taskExecuteDetailRepository = taskExecuteDetailRepository;
+            _task_HtyService = task_HtyService;
+            _mapper = mapper;
+            _routerRepository = routerRepository;
+            _equipmentStatus = equipmentStatus;
+            _gvStationService = agvStationService;
+        }
+
+        /// <summary>
+        /// 组盘任务与堆垛机
+        /// </summary>
+        public ExpoReverse TaskInstruction(ExpoTaskDTO expoTask)
+        {
+            ExpoReverse expoReverse = new ExpoReverse();
+            try
+            {
+                foreach (var item in expoTask.data)
+                {
+                    // A duplicate upstream task number stops the whole batch at the first repeat.
+                    // Items before it stay created, because there is no transaction around the
+                    // loop.
+                    var dt_task = BaseDal.QueryFirst(x => x.TaskNum == item.taskNo);
+                    if (dt_task != null)
+                    {
+                        expoReverse.code = 1;
+                        expoReverse.msg = $"明和WCS已有当前任务ID，请勿重新下发，任务号：{dt_task.TaskNum}";
+                        WriteLog.Write_Log("任务接收", "任务重复", "异常任务", $"任务号：{dt_task.TaskNum}重复,兰剑系统下发重复任务！！！");
+                        return expoReverse;
+
+                    }
+                    // Type 1 creates an inbound task: task type and state 200, fixed device
+                    // "RGV101", with the current address starting at the source.
+                    if (item.type == 1)
+                    {
+                        var Task = new Dt_Task();
+                        // GetTaskNo is called synchronously via Result, so each item waits for its
+                        // own number before the insert.
+                        Task.TaskNum = BaseDal.GetTaskNo().Result;
+                        Task.PalletCode = item.containerNo;
+                        Task.Roadway = "RGV101";
+                        Task.TaskType = 200;
+                        Task.RGVTaskType = 1;
+                        Task.RGVCurrentexecution = "";
+                        Task.TaskState = 200;
+                        Task.SourceAddress = item.startAddress;
+                        Task.TargetAddress = item.endAddress;
+                        Task.CurrentAddress = item.startAddress;
+                        Task.NextAddress = "";
+                        Task.Grade = item.priority;
+                        Task.WMSId = 0;
+                        Task.LJTaskNum = item.taskNo;
+                        BaseDal.AddData(Task);
+                        expoReverse.code = 0;
+                        // The task is read back by its new number to get the database-assigned
+                        // TaskId for the detail log.
+                        var tasknum = BaseDal.QueryFirst(x => x.TaskNum == Task.TaskNum);
+                        _taskExecuteDetailService.AddTaskExecuteDetail(tasknum.TaskId, "系统自动流程，创建任务");
+                    }
+                    else if (item.type == 2)
+                    {
+                        string Roadway = "";
+                        // For outbound tasks, the start address picks the lane device: "1" through
+                        // "4" map to RGV110, RGV112, RGV114 and RGV115. Any other value leaves the
+                        // device empty.
+                        switch (item.startAddress)
+                        {
+                            case "1": Roadway = "RGV110"; break;
+                            case "2": Roadway = "RGV112"; break;
+                            case "3": Roadway = "RGV114"; break;
+                            case "4": Roadway = "RGV115"; break;
+                        }
+                        AGVStation aGVStation = _gvStationService.Corridorequipment(Roadway);
+                        var Task = new Dt_Task();
+                        Task.TaskNum = BaseDal.GetTaskNo().Result;
+                        Task.PalletCode = item.containerNo;
+                        Task.Roadway = Roadway;
+                        Task.TaskType = 100;
+                        Task.RGVTaskType = 3;
+                        Task.RGVCurrentexecution = "";
+                        Task.TaskState = 100;
+                        Task.SourceAddress = item.startAddress;
+                        Task.TargetAddress = "";
+                        // The station lookup result is used without a null check. An unmapped
+                        // start address throws, and the catch below reports it as a data error.
+                        Task.CurrentAddress = aGVStation.Motherinlaw.ToString();
+                        Task.NextAddress = aGVStation.ZicheMotherinlaw.ToString();
+                        Task.Grade = item.priority;
+                        Task.WMSId = 0;
+                        Task.LJTaskNum = item.taskNo;
+                        BaseDal.AddData(Task);
+                        expoReverse.code = 0;
+                        // This uses Task.TaskId right after AddData, unlike the inbound branch,
+                        // which re-queries by task number. That relies on AddData filling in the
+                        // id.
+                        _taskExecuteDetailService.AddTaskExecuteDetail(Task.TaskId, "系统自动流程，创建任务");
+                    }
+                    else
+                    {
+                        // An unknown type sets an error code but does not stop the loop. Later
+                        // valid items still get created, and a later success sets the code back to
+                        // 0.
+                        expoReverse.code = 1;
+                        expoReverse.msg = $"任务类型错误，wcs接收到的类型为：{item.type}";
+
+                    }
+
+                }
+                WriteLog.Write_Log("任务接收", "接收兰剑下发任务", "成功", "接收到的数据为：" + expoTask.ToJson());
+
+            }
+            catch (Exception ex)
+            {
+
+                expoReverse.code = 1;
+                expoReverse.msg = "数据错误，原因：" + ex.Message;
+                WriteLog.Write_Log("任务接收", "接收兰剑下发任务异常", "异常", ex.Message);
+
+            }
+            return expoReverse;
+        }
+
+
+        /// <summary>
+        /// 堆垛机自动取任务
+        /// </summary>
+        /// <param name="GdMuChe">母车站台数据</param>
+        /// <param name="GdZiche">子车站台数据</param>
+        /// <returns></returns>
+        public Dt_Task QueryStackerCraneTask(AGVStation GdMuChe, AGVStation GdZiche)
+        {
+
+            // A task is only handed out when the sub-vehicle station is in area 3.
+            if (GdZiche.Station_Area == 3)
+            {
+                // This picks the highest-priority waiting outbound task (type 3, state 100) for
+                // this lane. TaskOrderBy sorts ascending by Grade, so a lower Grade runs first.
+                Dt_Task taskZGC = BaseDal.QueryFirst(x => x.Roadway == GdMuChe.ChildPosiDeviceCode && x.RGVTaskType == 3 && x.TaskState == 100, TaskOrderBy);  
+                if (taskZGC != null)
+                {
+                    // The task is held back if a higher-priority task also has to pass this mother
+                    // vehicle. That covers a type-3 task heading to it, or a type-1 task at state
+                    // 115 at the unstacking station. Either one would need the same vehicle first.
+                    Dt_Task dt_Task3 = BaseDal.QueryFirst(x => x.RGVTaskType == 3 && x.TaskState == 100 && x.NextAddress == GdZiche.MotherCarDeviceCode.ToString() && x.Grade < taskZGC.Grade, TaskOrderBy);//工位母车到子车的流程会经过母车多一次，判断是否有工位母到站点子车任务
+                    Dt_Task dt_Task2 = BaseDal.QueryFirst(x => x.RGVTaskType == 1 && x.TaskState == 115 && x.CurrentAddress == GdZiche.HCJStorageaddress.ToString() && x.Grade < taskZGC.Grade, TaskOrderBy);//子车到货拆机构下的流程会经过母车多一次，判断货拆机构下的任务
+                    if (dt_Task3 == null && dt_Task2 == null)
+                    {
+                        return taskZGC;
+                    }
+                }
+                return null;
+            }
+            else 
+            {
+               return null;
+
+            }
+        }
+        /// <summary>
+        /// 获取接驳台的任务
+        /// </summary>
+        /// <param name="curraderr">接驳台的地址</param>
+        /// <returns></returns>
+        public Dt_Task ObtainHCJtask(string curraderr)
+        {
+
+            // This returns an outbound vehicle-leg task (type 1) at the given handover address in
+            // any of the states 115 to 130.
+            Dt_Task dt_Task = BaseDal.QueryFirst(x => x.RGVTaskType == 1 && (x.TaskState == 115 || x.TaskState == 120
+                || x.TaskState == 125 
+                || x.TaskState == 130) && x.CurrentAddress == curraderr, TaskOrderBy);
+            return dt_Task;
+        }
+
+        /// <summary>
+        /// 获取最近的母车子车任务
+        /// </summary>
+        /// <param name="Nextaderr">下一地址</param>
+        /// <returns></returns>
+        public Dt_Task ObtainMuChetask(string Nextaderr)
+        {
+            Dt_Task Task = BaseDal.QueryFirst(x => x.RGVTaskType == 3
+            && x.TaskState == 100 && x.NextAddress == Nextaderr, TaskOrderBy);
+            return Task;
+        }
+
+
+        /// <summary>
+        /// 获取母车子车的位置是否有任务
+        /// </summary>
+        /// <param name="ZicheinnerSide">接驳台内侧子车</param>
+        /// <returns></returns>
+        public Dt_Task ObtainMuChetaskbool(AGVStation ZicheinnerSide)
+        {
+            // Any waiting outbound vehicle task matches; the station argument is not part of the
+            // filter.
+            Dt_Task Task = BaseDal.QueryFirst(x => x.RGVTaskType == 3 
+            && (x.TaskState == 100 || x.TaskType == 110), TaskOrderBy);
+            return Task;
+        }
+        /// <summary>
+        /// 获取该巷道是否有任务，包括出，入库
+        /// </summary>
+        /// <param name="ChildPosiDeviceCode">当前巷道编号</param>
+        /// <returns></returns>
+        public Dt_Task GetChariotTaskBool(string ChildPosiDeviceCode)
+        {
+
+            Dt_Task Task = BaseDal.QueryFirst(x => x.Roadway == ChildPosiDeviceCode, TaskOrderBy);//巷道内有任务
+            if (Task != null)
+            {
+                return Task;
+            }
+            return null;
+
+        }
+        /// <summary>
+        /// 获取该巷道是否有任务，包括出，入库
+        /// </summary>
+        /// <param name="ChildPosiDeviceCode">当前巷道编号</param>
+        /// <returns></returns>
+        public Dt_Task GetHCJTaskBool(string ChildPosiDeviceCode,int HCJaddres)
+        {
+
+            Dt_Task Task = BaseDal.QueryFirst(x => x.Roadway == ChildPosiDeviceCode&& x.CurrentAddress==HCJaddres.ToString(), TaskOrderBy);//巷道内有任务
+            if (Task != null)
+            {
+                return Task;
+            }
+            return null;
+
+        }
+
+        /// <summary>
+        /// 获取该巷道内有没有母车任务
+        /// </summary>
+        /// <param name="aGVStation">当前巷道站台</param>
+        /// <returns></returns>
+        public Dt_Task ChildVehicleMission(AGVStation aGVStation)
+        {
+
+            // These checks run in order: the assist position first, then the mother-vehicle
+            // position, then the unstacking station. The first task found is returned, and any hit
+            // means the inner sub-vehicle at the handover must not move.
+            Dt_Task TaskHcj = BaseDal.QueryFirst(x => x.Roadway == aGVStation.ChildPosiDeviceCode && x.CurrentAddress == aGVStation.MotherCardeputy.ToString() && x.RGVTaskType == 1, TaskOrderBy);//副车在副车到母车的位置，那么接驳台内侧的子车禁止动  
+            if (TaskHcj != null)
+            {
+                return TaskHcj;
+            }
+
+            Dt_Task TaskZc = BaseDal.QueryFirst(x => x.Roadway == aGVStation.ChildPosiDeviceCode && x.CurrentAddress == aGVStation.MotherCarDeviceCode.ToString() && x.RGVTaskType == 1, TaskOrderBy);//副车在副子车到母车的位置，那么接驳台内侧的子车禁止动
+            if (TaskZc != null)
+            {
+                return TaskZc;
+            }
+
+            Dt_Task TaskHc = BaseDal.QueryFirst(x => x.Roadway == aGVStation.ChildPosiDeviceCode && x.CurrentAddress == aGVStation.HCJStorageaddress.ToString() && x.RGVTaskType == 1, TaskOrderBy);//副车在副子车到母车到货拆机构，那么接驳台内侧的子车禁止动
+            if (TaskHc != null)
+            {
+                return TaskHc;
+            }
+            return null;
+
+        }
+
+
+        /// <summary>
+        /// 获取该接驳台的完成任务信息
+        /// </summary>
+        /// <param name="DeviceCode">接驳台的DeviceCode编号</param>
+        /// <returns></returns>
+        public Dt_Task GetFinhuoTask(string DeviceCode)
+        {
+
+            Dt_Task Task = BaseDal.QueryFirst(x => x.Roadway == DeviceCode && x.TaskState == 125 && x.RGVTaskType == 2, TaskOrderBy);
+            return Task;
+
+        }
+        /// <summary>
+        /// 获取拆垛完成的信息
+        /// </summary>
+        /// <param name="DeviceCode">接驳台的DeviceCode编号</param>
+        /// <returns></returns>
+        public Dt_Task ChacheGetFinhuoTask(string DeviceCode)
+        {
+
+            Dt_Task Task = BaseDal.QueryFirst(x => x.Roadway == DeviceCode && x.TaskState == 140, TaskOrderBy);
+            return Task;
+
+        }
+
+        public Dt_Task GetOutkouFinhuoTask(string DeviceCode, string curraderr)
+        {
+
+            Dt_Task Task = BaseDal.QueryFirst(x => x.Roadway == DeviceCode 
+            && x.TaskState == 145 
+            && x.RGVTaskType == 2 && x.NextAddress != "", TaskOrderBy);
+            return Task;
+        }
+
+
+        public Dt_Task GetOutchachekouFinhuoTask(string DeviceCode, string curraderr)
+        {
+
+            Dt_Task Task = BaseDal.QueryFirst(x => x.Roadway == DeviceCode && x.TaskState == 135 && x.RGVTaskType == 1 && x.CurrentAddress == curraderr, TaskOrderBy);
+            return Task;
+
+        }
+        public Dt_Task PickupWarehouse(string DeviceCode)
+        {
+
+            Dt_Task Task = BaseDal.QueryFirst(x => x.Roadway == DeviceCode && x.TaskState == 200 && x.RGVTaskType == 1, TaskOrderBy);
+            return Task;
+
+        }
+
+        public Dt_Task GetInkouFinhuoTask(string DeviceCode)
+        {
+
+            Dt_Task Task = BaseDal.QueryFirst(x => x.Roadway == DeviceCode 
+            && x.NextAddress != "" && (x.TaskState == 215 || x.TaskState == 300) 
+            && x.RGVTaskType == 2, TaskOrderBy);
+            return Task;
+        }
+
+        public Dt_Task MothermachinemovementTask(string DeviceCode)
+        {
+
+          Dt_Task Task = BaseDal.QueryFirst(x => x.Roadway == DeviceCode && x.TaskState == 245 && x.RGVTaskType == 3, TaskOrderBy);
+            return Task;
+        }
+        public Dt_Task MothermachinemovementTask2(string DeviceCode)
+        {
+
+            Dt_Task Task = BaseDal.QueryFirst(x => x.Roadway == DeviceCode && (x.TaskState == 245
+            || x.TaskState == 260 || x.TaskState == 290
+            || x.TaskState == 293 || x.TaskState == 295), TaskOrderBy);
+            return Task;
+        }
+        public Dt_Task MothermacTask(string DeviceCode)
+        {
+
+            Dt_Task Task = BaseDal.QueryFirst(x => x.Roadway == DeviceCode && 
+            (x.TaskState == 245 
+            || x.TaskState == 260 
+            || x.TaskState == 290 
+            || x.TaskState == 293 
+            || x.TaskState == 295), TaskOrderBy);
+            return Task;
+        }
+
+        public Dt_Task OutMothermaTask(string DeviceCode)
+        {
+
+            // The && binds tighter than ||. This matches state 100 on its own, or state 110
+            // together with RGV type 115.
+            Dt_Task Task = BaseDal.QueryFirst(x => x.Roadway == DeviceCode && (x.TaskState == 100
+                || x.TaskState == 110 && x.RGVTaskType == 115
+                ), TaskOrderBy);
+            return Task;
+        }
+        //获取母车放置子车任务
+        public Dt_Task ViceChariotPlacingTask(string DeviceCode)
+        {
+
+            Dt_Task Task = BaseDal.QueryFirst(x => x.Roadway == DeviceCode && x.TaskState == 235 && x.RGVTaskType == 2, TaskOrderBy);
+            return Task;
+        }
+        //获取母车拿取子车任务
+        public Dt_Task ViceChariotPickupTask(string DeviceCode)
+        {
+
+            Dt_Task Task = BaseDal.QueryFirst(x => x.Roadway == DeviceCode && x.TaskState == 225 && x.RGVTaskType == 1, TaskOrderBy);
+            return Task;
+        }
+        //获取副车路线任务
+        public Dt_Task OutPickupZiche(string DeviceCode)
+        {
+
+            Dt_Task Task = BaseDal.QueryFirst(x => x.Roadway == DeviceCode &&
+            (x.TaskState == 115 || x.TaskState == 120) && x.RGVTaskType == 1, TaskOrderBy);
+            return Task;
+        }
+        //接收子车放置子车任务
+        public Dt_Task ViceChariotPickupTask2(string DeviceCode)
+        {
+
+            Dt_Task Task = BaseDal.QueryFirst(x => x.Roadway == DeviceCode && (x.TaskState == 225 || x.TaskState == 230 || x.TaskState == 235 || x.TaskState == 240 || x.TaskState == 245), TaskOrderBy);
+            return Task;
+        }
+
+        /// <summary>
+        /// 更改任务放货位置信息
+        /// </summary>
+        /// <param name="NextAddress">更改放货位置</param>
+        /// <param name="tasktype">任务类型</param>
+        /// <returns></returns>
+        public WebResponseContent UpdateDeliveryAddress(string NextAddress,int tasktype)
+        {
+            WebResponseContent webResponseContent = new WebResponseContent();
+            try
+            {
+                Dt_Task dt_Task = null;
+                if (tasktype == 1)
+                {
+                    // For tasktype 1, only the first inbound task waiting at 300 is updated. Any
+                    // other value targets the first outbound task whose next address is still
+                    // empty.
+                    dt_Task = BaseDal.QueryFirst(x => x.TaskType == 200 && x.TaskState == 300);
+                    if (dt_Task == null)
+                    {
+                        return webResponseContent.Error("未找到需要修改的任务，无需修改");
+                    }
+                    dt_Task.NextAddress = NextAddress;
+                    BaseDal.UpdateData(dt_Task);
+                    return webResponseContent.OK("任务放货地址修改成功");
+                }
+                else
+                {
+                    dt_Task = BaseDal.QueryFirst(x => x.TaskType == 100 && x.NextAddress == "");
+                    if (dt_Task == null)
+                    {
+                        return webResponseContent.Error("未找到需要修改的任务，无需修改");
+                    }
+                    dt_Task.NextAddress = NextAddress;
+                    BaseDal.UpdateData(dt_Task);
+                    return webResponseContent.OK("任务放货地址修改成功");
+                }
+               
+            }
+            catch (Exception e)
+            {
+                return webResponseContent.Error("任务放货地址修改失败！原因：" + e.Message);
+            }
+        }
+
+        ///<summary> 
+        ///更改任务RGV任务类型
+        /// </summary>    
+        public WebResponseContent UpdateRGVTasktype(int taskNum, int RGVTasktype)
+        {
+            WebResponseContent webResponseContent = new WebResponseContent();
+            try
+            {
+                var DtTask = BaseDal.QueryFirst(x => x.TaskNum == taskNum);
+                if (DtTask == null)
+                {
+                    return WebResponseContent.Instance.Error($"未找到该任务信息,任务号:【{taskNum}】");
+                }
+                // Values outside 1 through 3 set the RGV type to 0.
+                int rgvtype = 0;
+                switch (RGVTasktype) {
+                    case 1: rgvtype = 1; break;
+                    case 2: rgvtype = 2; break;
+                    case 3: rgvtype = 3; break;
+                }
+                DtTask.RGVTaskType = rgvtype; //母车子车子车类型
+                BaseDal.UpdateData(DtTask);
+                webResponseContent = WebResponseContent.Instance.OK();
+
+            }
+            catch (System.Exception ex)
+            {
+                webResponseContent = WebResponseContent.Instance.Error(ex.Message);
+                // The exception is rethrown after building the error response, so callers receive
+                // the exception instead of that response.
+                throw;
+            }
+            return webResponseContent;
+        }
+
+        /// <summary>
+        /// 手动更改任务异常信息
+        /// </summary>
+        /// <param name="taskNum">任务号</param>
+        /// <param name="message">更改异常信息</param>
+        /// <returns></returns>
+        public WebResponseContent UpdateTaskExceptionMessage(int taskNum, string message)
+        {
+            WebResponseContent webResponseContent = new WebResponseContent();
+            try
+            {
+                var DtTask = BaseDal.QueryFirst(x => x.TaskNum == taskNum);
+                if (DtTask == null)
+                {
+                    return WebResponseContent.Instance.Error($"未找到该任务信息,任务号:【{taskNum}】");
+                }
+                // Setting an exception message also suspends the task. The state becomes 297 for
+                // inbound and 197 for outbound, which are the states TaskStatusRecovery accepts.
+                // Other task types keep their state and only get the message.
+                if (DtTask.TaskType == 200)
+                {
+                    DtTask.TaskState = 297;
+                }
+                else if (DtTask.TaskType == 100)
+                {
+                    DtTask.TaskState = 197;
+                }
+
+                DtTask.ExceptionMessage = message;
+                DtTask.ModifyDate = DateTime.Now;
+                BaseDal.UpdateData(DtTask);
+                _taskExecuteDetailService.AddTaskExecuteDetail(DtTask.TaskId, $"更新任务异常：" + DtTask.ExceptionMessage);
+                webResponseContent = WebResponseContent.Instance.OK();
+            }
+            catch (Exception e)
+            {
+                webResponseContent = WebResponseContent.Instance.Error(e.Message);
+            }
+            return webResponseContent;
+        }
+        /// <summary>
+        /// 更新任务取走到下一步
+        /// </summary>
+        /// <param name="task">任务</param>
+        /// <returns></returns>
+        public WebResponseContent UpdateTaskStatusToNext([NotNull] Dt_Task task)
+        {
+            WebResponseContent webResponseContent = new WebResponseContent();
+            try
+            {
+                var oldTaskStatus = task.TaskState;
+                // Inbound tasks at 300 are excluded here and handled by the explicit branch below,
+                // which moves them to 301. States from 295 upward have no enum successor to move
+                // to.
+                if (task.TaskType == 200 && task.TaskState != 300)
+                {
+                    if (task.TaskState >= 295)
+                    {
+                        return webResponseContent = WebResponseContent.Instance.Error($"该任务状态不可跳转到下一步,任务号:【{task.TaskNum}】,任务状态:【{task.TaskState}】");
+                    }
+                    // This returns the next enum value of the inbound status enum that is not a
+                    // completion state. A result of 0 or less means there is none, and the check
+                    // below rejects it before saving.
+                    int nextTaskStatus = TaskEnumHelper.GetNextNotCompletedStatus<TaskInStatusEnum>(task.TaskState);
+                    task.TaskState = nextTaskStatus;
+                }
+                else if (task.TaskType == 100)
+                {
+                    // Outbound states from 190 upward are final or suspended, so they cannot
+                    // advance.
+                    if (task.TaskState >= 190)
+                    {
+                        return webResponseContent = WebResponseContent.Instance.Error($"该任务状态不可跳转到下一步,任务号:【{task.TaskNum}】,任务状态:【{task.TaskState}】");
+                    }
+                    int nextTaskStatus = TaskEnumHelper.GetNextNotCompletedStatus<TaskOutStatusEnum>(task.TaskState);
+                    task.TaskState = nextTaskStatus;
+                }
+                else if (task.TaskType == 200 && task.TaskState == 300)
+                {
+                    int nextTaskStatus = 301;
+                    task.TaskState = nextTaskStatus;
+                }
+                else
+                {
+                    throw new Exception($"任务类型错误,未找到该任务类型,任务号:【{task.TaskNum}】,任务类型:【{task.TaskType}】");
+
+                }
+
+                if (task.TaskState <= 0)
+                {
+                    return webResponseContent = WebResponseContent.Instance.Error($"该任务状态不可跳转到下一步,任务号:【{task.TaskNum}】,任务状态:【{task.TaskState}】");
+                }
+                task.ModifyDate = DateTime.Now;
+                task.Modifier = "System";
+                BaseDal.UpdateData(task);
+                var oldTaskStatusStr = _taskExecuteDetailService.GetEnumDescription(oldTaskStatus);
+                var newTaskStatusStr = _taskExecuteDetailService.GetEnumDescription(task.TaskState);
+                var RGV = _taskExecuteDetailService.GetEnumDescription2(task.RGVTaskType);
+                // A logged-in user id above zero marks the change as manual in the detail log.
+                // Otherwise it is logged as automatic.
+                _taskExecuteDetailService.AddTaskExecuteDetail(task.TaskId, App.User.UserId > 0 ? $"人工手动将任务状态从【{oldTaskStatusStr}】跳转到【{newTaskStatusStr}】" : $"系统自动流程，任务状态从【{oldTaskStatusStr}】转到【{newTaskStatusStr}】");
+                webResponseContent = WebResponseContent.Instance.OK();
+            }
+            catch (Exception e)
+            {
+                webResponseContent = WebResponseContent.Instance.Error(e.Message);
+            }
+            return webResponseContent;
+        }
+
+        /// <summary>
+        /// 手动恢复已挂起任务
+        /// </summary>
+        /// <param name="taskNum"></param>
+        /// <returns></returns>
+        public WebResponseContent TaskStatusRecovery(int taskNum)
+        {
+            WebResponseContent webResponseContent = new WebResponseContent();
+            try
+            {
+                var task = BaseDal.QueryFirst(x => x.TaskNum == taskNum);
+                if (task == null)
+                {
+                    return WebResponseContent.Instance.Error($"未找到该任务信息,任务号:【{taskNum}】");
+                }
+                // Only the suspended states 297 (inbound) and 197 (outbound) that
+                // UpdateTaskExceptionMessage sets can be recovered.
+                if (task.TaskState != 297 && task.TaskState != 197)
+                {
+                    return webResponseContent = WebResponseContent.Instance.Error($"该任务状态不可恢复,任务号:【{taskNum}】,任务状态:【{task.TaskState}】");
+                }
+                // Recovery restores the state from the latest detail row flagged IsNormal, so the
+                // step recorded when the task was suspended is undone. With no such row, the task
+                // returns to its creation state: 200 for inbound and 100 for outbound.
+                Dt_TaskExecuteDetail taskExecuteDetail = _taskExecuteDetailRepository.QueryFirst(x => x.TaskId == task.TaskId && x.IsNormal, new Dictionary<string, OrderByType> { { "TaskDetailId", OrderByType.Desc } });
+                if (taskExecuteDetail != null)
+                {
+                    task.TaskState = taskExecuteDetail.TaskState;
+                }
+                else
+                {
+                    switch (TaskEnumHelper.GetTaskTypeGroup(task.TaskType))
+                    {
+                        case TaskTypeGroup.TaskIn:
+                            task.TaskState = 200;
+                            break;
+                        case TaskTypeGroup.ExTask:
+                            task.TaskState = 100;
+                            break;
+                    }
+                }
+
+                task.ExceptionMessage = string.Empty;
+                BaseDal.UpdateData(task);
+                var newTaskStatusStr = _taskExecuteDetailService.GetEnumDescription(task.TaskState);
+                _taskExecuteDetailService.AddTaskExecuteDetail(task.TaskId, $"人工恢复挂起任务,恢复挂起时任务状态【" + newTaskStatusStr + "】");
+                webResponseContent = WebResponseContent.Instance.OK();
+            }
+            catch (Exception e)
+            {
+                webResponseContent = WebResponseContent.Instance.Error(e.Message);
+            }
+            return webResponseContent;
+        }
+
+        /// <summary>
+        /// 更新任务状态到上一步
+        /// </summary>
+        /// <param name="taskNum">任务号</param>
+        /// <returns></returns>
+        public WebResponseContent RollbackTaskStatusToLast(int taskNum)
+        {
+            WebResponseContent webResponseContent = new WebResponseContent();
+            try
+            {
+                var task = BaseDal.QueryFirst(x => x.TaskNum == taskNum);
+                if (task == null)
+                {
+                    return WebResponseContent.Instance.Error($"未找到该任务信息,任务号:【{taskNum}】");
+                }
+
+                var oldStatus = task.TaskState;
+
+                Dt_TaskExecuteDetail LatestTaskExecuteDetail = null;
+                #region 回滚规则
+                // The general rule is to return to the latest normal detail row with a lower
+                // state, as the last else does. The branches before it cover positions where the
+                // route loops: a task can pass the same states more than once, so "lower state"
+                // alone would pick the wrong row. Each branch fixes the exact prior state and
+                // address. For example, 225 at "1061" returns to the 240 row whose next address
+                // was "1061".
+                if (task.TaskState == 225 && task.CurrentAddress == "1061" && (task.NextAddress == "1091" || task.NextAddress == "1081"))
+                {
+                    LatestTaskExecuteDetail = _taskExecuteDetailRepository.QueryFirst(x => x.TaskId == task.TaskId && x.TaskState == 240 && x.NextAddress == "1061" && x.TaskState > 0, new Dictionary<string, OrderByType> { { "TaskDetailId", OrderByType.Desc } });
+                }
+                else if (task.TaskState == 240 && task.CurrentAddress == "1021" && task.NextAddress == "1061")
+                {
+                    LatestTaskExecuteDetail = _taskExecuteDetailRepository.QueryFirst(x => x.TaskId == task.TaskId && x.TaskState == 235 && x.CurrentAddress == "1021" && x.TaskState > 0, new Dictionary<string, OrderByType> { { "TaskDetailId", OrderByType.Desc } });
+                }
+                else if (task.TaskState == 235 && task.CurrentAddress == "1021" && task.NextAddress == "1061")
+                {
+                    LatestTaskExecuteDetail = _taskExecuteDetailRepository.QueryFirst(x => x.TaskId == task.TaskId && x.TaskState == 230 && x.CurrentAddress == "1021" && x.TaskState > 0, new Dictionary<string, OrderByType> { { "TaskDetailId", OrderByType.Desc } });
+                }
+                else if (task.TaskState == 230 && task.CurrentAddress == "1021" && task.NextAddress == "1061")
+                {
+                    LatestTaskExecuteDetail = _taskExecuteDetailRepository.QueryFirst(x => x.TaskId == task.TaskId && x.TaskState == 225 && x.CurrentAddress == "1021" && x.TaskState > 0, new Dictionary<string, OrderByType> { { "TaskDetailId", OrderByType.Desc } });
+                }
+                else if (task.TaskState == 115 && task.CurrentAddress == "1131" && task.NextAddress == "1171")
+                {
+                    LatestTaskExecuteDetail = _taskExecuteDetailRepository.QueryFirst(x => x.TaskId == task.TaskId && x.TaskState == 130 && x.NextAddress == "1131" && x.TaskState > 0, new Dictionary<string, OrderByType> { { "TaskDetailId", OrderByType.Desc } });
+                }
+                else if (task.TaskState == 130 && (task.CurrentAddress == "1101" || task.CurrentAddress == "1121") && task.NextAddress == "1131")
+                {
+                    LatestTaskExecuteDetail = _taskExecuteDetailRepository.QueryFirst(x => x.TaskId == task.TaskId && x.TaskState == 125 && x.NextAddress == "1131" && x.TaskState > 0, new Dictionary<string, OrderByType> { { "TaskDetailId", OrderByType.Desc } });
+                }
+                else if (task.TaskState == 125 && (task.CurrentAddress == "1101" || task.CurrentAddress == "1121") && task.NextAddress == "1131")
+                {
+                    LatestTaskExecuteDetail = _taskExecuteDetailRepository.QueryFirst(x => x.TaskId == task.TaskId && x.TaskState == 120 && x.NextAddress == "1131" && x.TaskState > 0, new Dictionary<string, OrderByType> { { "TaskDetailId", OrderByType.Desc } });
+                }
+                else if (task.TaskState == 120 && (task.CurrentAddress == "1101" || task.CurrentAddress == "1121") && task.NextAddress == "1131")
+                {
+                    LatestTaskExecuteDetail = _taskExecuteDetailRepository.QueryFirst(x => x.TaskId == task.TaskId && x.TaskState == 115 && x.NextAddress == "1131" && x.TaskState > 0, new Dictionary<string, OrderByType> { { "TaskDetailId", OrderByType.Desc } });
+                }
+                else
+                {
+                    // This is the default rollback target: the most recent detail row (highest
+                    // TaskDetailId) whose state is below the current one and above zero.
+                    LatestTaskExecuteDetail = _taskExecuteDetailRepository.QueryFirst(x => x.TaskId == task.TaskId && x.TaskState < task.TaskState && x.TaskState > 0, new Dictionary<string, OrderByType> { { "TaskDetailId", OrderByType.Desc } });
+                }
+                // Rollback restores position, route, RGV type and device from the detail row as
+                // well as the state, so the task resumes exactly where that step recorded it.
+                if (LatestTaskExecuteDetail != null)
+                {
+                    task.TaskState = LatestTaskExecuteDetail.TaskState;
+                    task.CurrentAddress = LatestTaskExecuteDetail.CurrentAddress;
+                    task.NextAddress = LatestTaskExecuteDetail.NextAddress;
+                    task.RGVTaskType = LatestTaskExecuteDetail.RGVTaskType;
+                    task.Roadway = LatestTaskExecuteDetail.Roadway;
+                }
+                else if (task.TaskState == 210)
+                {
+                    task.TaskState = 200;
+                }
+                else if (task.TaskState == 110)
+                {
+                    task.TaskState = 100;
+                }
+                else
+                {
+                    return webResponseContent = WebResponseContent.Instance.Error($"未找到任务明细信息,该任务状态不可回滚到上一步,任务号:【{taskNum}】,任务状态:【{task.TaskState}】");
+                }
+                #endregion
+                task.ExceptionMessage = string.Empty;
+                BaseDal.UpdateData(task);
+                var oldTaskStatusStr = _taskExecuteDetailService.GetEnumDescription(oldStatus);
+                var newTaskStatusStr = _taskExecuteDetailService.GetEnumDescription(task.TaskState);
+                _taskExecuteDetailService.GetEnumDescription2(task.RGVTaskType);
+                _taskExecuteDetailService.AddTaskExecuteDetail(task.TaskId, $"人工手动将任务状态从【{oldTaskStatusStr}】回归到【{newTaskStatusStr}】");
+                webResponseContent = WebResponseContent.Instance.OK();
+            }
+            catch (Exception e)
+            {
+                webResponseContent = WebResponseContent.Instance.Error(e.Message);
+            }
+            return webResponseContent;
+        }
+
+        /// <summary>
+        /// 删除数据，同时删除任务管理历史表中任务信息
+        /// </summary>
+        /// <param name="keys"></param>
+        /// <returns></returns>
+        public virtual WebResponseContent DeleteData(object[] keys)
+        {
+            try
+            {
+                // Every task is copied to history before any delete. If the delete then fails, the
+                // history rows remain.
+                var deleteTaskList = BaseDal.QureyDataByIds(keys);
+                foreach (var item in deleteTaskList)
+                {                  
+                    _task_HtyService.AddTaskHty(item);
+
+                }
+                //判断实体是否使用特性
+                var entity = EntityProperties.GetNavigatePro(typeof(Dt_Task));
+                // Without navigation properties, only the task rows are deleted. Otherwise, detail
+                // rows keyed by the main id are deleted first, in a transaction with the task
+                // rows.
+                if (entity == null)
+                {
+                    return BaseDal.DeleteDataByIds(keys) ? WebResponseContent.Instance.OK() : WebResponseContent.Instance.Error();
+                }
+                else
+                {
+                    if (keys != null)
+                    {
+                        Type type = EntityProperties.GetDetailType(typeof(Dt_Task));
+                        string mainKey = EntityProperties.GetMainIdByDetail(typeof(Dt_Task));
+                        List<object> maintKeys = new List<object>();
+                        for (int i = 0; i < keys.Length; i++)
+                        {
+                            maintKeys.Add(keys[i]);
+                        }
+
+                        ((SqlSugarClient)BaseDal.Db).BeginTran();
+                        if (maintKeys.Count > 0)
+                        {
+                            BaseDal.Db.Deleteable<object>().AS(type.Name).Where(mainKey + " in (@id)", new { id = maintKeys.ToArray() }).ExecuteCommandHasChange();
+                        }
+                        BaseDal.DeleteDataByIds(keys);
+                        ((SqlSugarClient)BaseDal.Db).CommitTran();
+                        return WebResponseContent.Instance.OK();
+                    }
+                    else
+                    {
+                        return WebResponseContent.Instance.Error("参数错误");
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                ((SqlSugarClient)BaseDal.Db).RollbackTran();
+                return WebResponseContent.Instance.Error(e.Message);
+            }
+        }
+
+        /// <summary>
+        /// 更新任务状态到下一步，mini端完成，与WMS接口对接
+        /// </summary>
+        /// <param name="taskNum">任务号</param>
+        /// <returns></returns>
+        public WebResponseContent UpdateTaskStatus(int taskNum)
+        {
+            WebResponseContent webResponseContent = new WebResponseContent();
+            var task = BaseDal.QueryFirst(x => x.TaskNum == taskNum);
+            if (task == null)
+            {
+                return WebResponseContent.Instance.Error($"未找到该任务信息,任务号:【{taskNum}】");
+            }
+
+            var oldTaskStatus = task.TaskState;
+            try
+            {
+                if (task.TaskType == 200)
+                {
+                    // For an inbound task whose next address is "1001" or "1002", this skips the
+                    // state machine and jumps straight to 302. The block below then reports and
+                    // removes it.
+                    if (task.NextAddress == "1001" || task.NextAddress == "1002")
+                    {
+                        task.TaskState = 302;
+                    }
+                    else
+                    {
+                        HandleInboundTask(task);
+                    }
+                }
+                else if (task.TaskType == 100)
+                {
+                    HandleOutboundTask(task);
+                }
+                else
+                {
+                    return WebResponseContent.Instance.Error("未知的任务类型");
+                }
+                task.ExceptionMessage = string.Empty;
+                // The task row is saved before the upstream report below. A failed or rejected
+                // report leaves the new state in place and does not turn this call into an error.
+                BaseDal.UpdateData(task);
+                var oldTaskStatusStr = _taskExecuteDetailService.GetEnumDescription(oldTaskStatus);
+                var newTaskStatusStr = _taskExecuteDetailService.GetEnumDescription(task.TaskState);
+                _taskExecuteDetailService.GetEnumDescription2(task.RGVTaskType);
+                _taskExecuteDetailService.AddTaskExecuteDetail(task.TaskId, App.User.UserId > 0 ? $"人工手动将任务状态从【{oldTaskStatusStr}】跳转到【{newTaskStatusStr}】" : $"系统自动流程，任务状态从【{oldTaskStatusStr}】转到【{newTaskStatusStr}】");
+
+                // States 290, 190 and 302 are the end states that the transitions above can
+                // produce. Reaching one of them triggers the upstream result report.
+                if (task.TaskState == 290 || task.TaskState == 190 || task.TaskState == 302)
+                {
+                    // When the destination is "1001"/"1002", the task is archived and deleted
+                    // right after reporting, so it leaves the live table in this call. Other
+                    // inbound and outbound end states stay in the table.
+                    if (task.NextAddress == "1001" || task.NextAddress == "1002")
+                    {
+                        TaskResultIn(task.LJTaskNum.ToString(), task.NextAddress, 3, "");
+                        AutomaticTaskCompleted(task);
+                        BaseDal.DeleteData(task);
+                    }
+                    else if (task.TaskType == 200 && task.NextAddress != "1001" && task.NextAddress != "1002")
+                    {
+                        TaskResultIn(task.LJTaskNum.ToString(), "", 2, "");
+                    }
+                    else if (task.TaskType == 100)
+                    {
+                        TaskResultOut(task.LJTaskNum.ToString(), task.NextAddress, 2, "");//出库任务带目标地址回复
+                    }
+                }
+
+                return WebResponseContent.Instance.OK();
+            }
+            catch (Exception)
+            {
+                return WebResponseContent.Instance.Error("更新任务状态时发生系统错误");
+            }
+        }
+
+
+
+        /// <summary>
+        /// 更新入库异常的任务状态
+        /// </summary>
+        /// <param name="taskNum">任务号</param>
+        /// <returns></returns>
+        public WebResponseContent HandleInAbnormal(int taskNum)
+        {
+            // This forces an inbound error state (296) with RGV type 2 regardless of the current
+            // state, and writes no detail log.
+            var task = BaseDal.QueryFirst(x => x.TaskNum == taskNum);
+            if (task == null)
+            {
+                return WebResponseContent.Instance.Error($"未找到该任务信息,任务号:【{taskNum}】");
+            }
+            task.TaskState = 296;
+            task.RGVTaskType = 2;
+
+            BaseDal.UpdateData(task);
+            return WebResponseContent.Instance.OK();
+
+        }
+
+
+        /// <summary>
+        /// 更新入库任务状态
+        /// </summary>
+        /// <param name="task"></param>
+        /// <returns></returns>
+        private void HandleInboundTask(Dt_Task task)
+        {
+            // These are the inbound transitions driven by device completion. Only the listed
+            // states are accepted, and each one moves the task to the next state that a device
+            // will act on. Example: 210 moves to 215, with an RGV type of 2 and the next address
+            // "1021". Any other state throws, and UpdateTaskStatus turns that into an error.
+            switch (task.TaskState)
+            {
+
+                case 210:
+                    task.TaskState = 215;
+                    task.RGVTaskType = 2;
+                    task.NextAddress = "1021";
+                    break;
+                case 220:
+                    // 判断任务所走的巷道
+                    HandleInboundRelease(task);
+                    break;
+                case 230:
+                    task.RGVTaskType = 2;
+                    task.TaskState = 235;
+                    break;
+                case 240:
+                    HandleInboundZichemove(task);
+                    break;
+                case 260:
+                    task.TaskState = 290;
+                    break;
+                default:
+                    throw new InvalidOperationException($"未知的入库任务状态: {task.TaskState}");
+            }
+        }
+
+        //入库任务的母车道路释放分支
+        private void HandleInboundRelease(Dt_Task task)
+        {
+            task.TaskState = 225; 
+            task.RGVTaskType = 1;
+
+            // The route is first chosen by the task's own target (ChildPosi == TargetAddress).
+            // Targets other than "1" and "2" then replace it with the route toward "1061". The
+            // first query result is discarded in that case.
+            var router = _routerRepository.QueryFirst(x => x.StartPosi == task.NextAddress && x.InOutType == 1 && x.IsEnd == false && x.ChildPosi == task.TargetAddress);         
+            if (task.TargetAddress != "1" && task.TargetAddress != "2")
+            {
+                router = _routerRepository.QueryFirst(x => x.StartPosi == task.NextAddress && x.InOutType == 1 && x.IsEnd == false && x.ChildPosi == "1061");
+            }
+            // If no router row matches, router is null and this line throws. UpdateTaskStatus
+            // catches the exception, so the task stays at 220.
+            task.Roadway = router.ChildPosiDeviceCode;
+            task.CurrentAddress = router.StartPosi;
+            task.NextAddress = router.NextPosi;
+        }
+
+        //入库任务的子车到母车分支
+        private void HandleInboundZichemove(Dt_Task task)
+        {
+            Dt_Router router;
+            // Targets "1" and "2" finish on the end route (IsEnd) from the current next address
+            // and go to 245 with RGV type 3. Other targets continue through further non-end hops
+            // while one exists.
+            if (task.TargetAddress == "1" || task.TargetAddress == "2")
+            {
+                task.TaskState = 245;
+                task.RGVTaskType = 3;
+
+                router = _routerRepository.QueryFirst(x => x.IsEnd == true && x.StartPosi == task.NextAddress && x.InOutType == 1);
+                task.CurrentAddress = router.StartPosi;
+                task.NextAddress = router.NextPosi;
+                task.Roadway = router.ChildPosiDeviceCode;
+            }
+            else
+            {
+                // A non-end route from this point toward the target means one more
+                // vehicle-to-vehicle hop is left, so the task loops back to 225. Only when no such
+                // route exists does it take the end route to the station.
+                var nextRouterStart = _routerRepository.QueryFirst(x => x.StartPosi == task.NextAddress && x.InOutType == 1 && x.ChildPosi == task.TargetAddress && x.IsEnd == false);
+                if (nextRouterStart != null)
+                {
+                    //子车到子车
+                    task.TaskState = 225; 
+                    task.RGVTaskType = 1;
+                    task.CurrentAddress = nextRouterStart.StartPosi;
+                    task.NextAddress = nextRouterStart.NextPosi;
+                    task.Roadway = nextRouterStart.ChildPosiDeviceCode;
+                }
+                else
+                {
+                    //子车到站点
+                    var nextRouterEnd = _routerRepository.QueryFirst(x => x.StartPosi == task.NextAddress && x.InOutType == 1 && x.ChildPosi == task.TargetAddress && x.IsEnd == true);
+                    // The end-route query result is used without a null check. A missing end route
+                    // throws here, and UpdateTaskStatus catches it.
+                    task.TaskState = 245;
+                    task.RGVTaskType = 3;
+                    task.CurrentAddress = nextRouterEnd.StartPosi;
+                    task.NextAddress = nextRouterEnd.NextPosi;
+                    task.Roadway = nextRouterEnd.ChildPosiDeviceCode;
+                }
+            }
+        }
+
+        /// <summary>
+        /// 更新出库任务状态
+        /// </summary>
+        /// <param name="task"></param>
+        private void HandleOutboundTask(Dt_Task task)
+        {
+            // These are the outbound transitions. Each listed completion state moves to the next
+            // waiting state, and 150 moves to the final 190. For example, 110 takes the route
+            // starting at the current next address and becomes 115 with RGV type 1.
+            switch (task.TaskState)
+            {
+                case 110:
+                    // Outbound routes are matched only on the start address and InOutType 2. The
+                    // first matching row is used, so the route table must hold one outbound row
+                    // per start position.
+                    var router = _routerRepository.QueryFirst(x => x.StartPosi == task.NextAddress && x.InOutType == 2);
+
+                    task.CurrentAddress = router.StartPosi;
+                    task.NextAddress = router.NextPosi;
+                    task.Roadway = router.ChildPosiDeviceCode;
+                    task.TaskState = 115;
+                    task.RGVTaskType = 1;
+                    break;
+                case 120:
+                    task.TaskState = 125;
+                    task.RGVTaskType = 2;
+                    break;
+                case 130:
+                    HandleOutboundZicheRelease(task);
+                    break;
+                case 140:
+                    task.TaskState = 145;
+                    task.RGVTaskType = 2;
+                    break;
+                case 150:
+                    task.TaskState = 190;
+                    break;
+                default:
+                    throw new InvalidOperationException($"未知的出库任务状态: {task.TaskState}");
+            }
+        }
+
+        // 释放出库任务的子车的逻辑
+        private void HandleOutboundZicheRelease(Dt_Task task)
+        {
+            var router = _routerRepository.QueryFirst(x => x.StartPosi == task.CurrentAddress && x.InOutType == 2);
+            if (router == null)
+            {
+                throw new InvalidOperationException("未找到对应的路由信息");
+            }
+
+            // An end route means the task has reached the last hop. It is then fixed to device
+            // "RGV118" at "1171" with an empty next address, in state 135, which
+            // GetOutchachekouFinhuoTask looks for.
+            if (router.IsEnd)
+            {
+                task.TaskState = 135;
+                task.RGVTaskType = 1;
+                task.Roadway = "RGV118";
+                task.CurrentAddress = "1171";
+                task.NextAddress = "";
+            }
+            else
+            {
+                // A non-end route continues from the current next address and sends the task back
+                // to 115 for the following hop.
+                var nextRouter = _routerRepository.QueryFirst(x => x.StartPosi == task.NextAddress && x.InOutType == 2);
+                if (nextRouter == null)
+                {
+                    throw new InvalidOperationException("未找到下一个路由信息");
+                }
+                task.TaskState = 115;
+                task.RGVTaskType = 1;
+                task.CurrentAddress = nextRouter.StartPosi;
+                task.NextAddress = nextRouter.NextPosi;
+                task.Roadway = nextRouter.ChildPosiDeviceCode;
+            }
+        }
+
+
+        /// <summary>
+        /// 堆垛机输送机/机械手在库检查状态查询
+        /// </summary>
+        public RGVStoResponse RgvStatus(StatusqueryReception statusquery)
+        {
+
+            var rgvStoResponse = new RGVStoResponse();
+            try
+            {
+                foreach (var item in statusquery.data)
+                {
+                    // statusquery is dereferenced by the foreach before this check runs, so a null
+                    // argument throws and lands in the catch.
+                    if (statusquery == null)
+                    {
+
+                        rgvStoResponse.code = 1;
+                        rgvStoResponse.msg = "明和WCS接收到的参数为空，请检查";
+                        return rgvStoResponse;
+                    }
+                    if (item.rgvTag == null)
+                    {
+                        rgvStoResponse.code = 1;
+                        rgvStoResponse.msg = "明和WCS接收到RGV编号为空，请检查";
+                        return rgvStoResponse;
+                    }
+                    // Only devices currently registered in Storage can be queried. A missing
+                    // device is reported as offline.
+                    IDevice rgvPost = Storage.Devices.FirstOrDefault(x => x.DeviceCode == item.rgvTag);
+                    if (rgvPost == null)
+                    {
+                        rgvStoResponse.code = 1;
+                        rgvStoResponse.msg = "查询的RGV已断线";
+                        return rgvStoResponse;
+                    }
+                    //将对象类型设置为SpeStackerCrane
+                    var spe = (SpeStackerCrane)rgvPost;
+                    //获取RGV所有设备参数信息
+                    List<DeviceProDTO> rgvAllPrograms = spe.DeviceProDTOs;
+                    //查询RGV当前位置
+                    DeviceProDTO rgvlocation = rgvAllPrograms.FirstOrDefault(x => x.DeviceChildCode == item.rgvTag && x.DeviceProParamName == "RGVCurrentlocation" && x.DeviceProParamType == "RGVCurrentlocation");
+
+                    if (item.type == "pick")
+                    {
+                        AGVStation aGVStation = _gvStationService.Corridorequipment(item.rgvTag);
+                        if (aGVStation == null) 
+                        {
+                            rgvStoResponse.code = 1;
+                            rgvStoResponse.msg = "未查找到该RGV";
+                            return rgvStoResponse;
+                        }
+                        DeviceProDTO EquipmentStatus = rgvAllPrograms.FirstOrDefault(x => x.DeviceChildCode == item.rgvTag && x.DeviceProParamName == "RgvEquipmentStatus" && x.DeviceProParamType == "RgvEquipmentStatus");
+                        DeviceProDTO RgvAutoStatus = rgvAllPrograms.FirstOrDefault(x => x.DeviceChildCode == item.rgvTag && x.DeviceProParamName == "RgvCraneAutoStatus" && x.DeviceProParamType == "RgvCraneAutoStatus");
+                        var Equipmentvalue = spe.Communicator.Read<Int16>(EquipmentStatus.DeviceProAddress);//设备状态
+                        var RgvAutovalue = spe.Communicator.Read<Int16>(RgvAutoStatus.DeviceProAddress);//是否为自动状态
+                        var rgvvalue = spe.Communicator.Read<Int16>(rgvlocation.DeviceProAddress);//位置信息 
+
+                        // Status 1 (ready to pick) requires all three of these: the vehicle is at
+                        // the station's Motherinlaw position, the equipment status reads 1, and
+                        // the vehicle is in automatic mode. Anything else returns status 0 with
+                        // code 0.
+                        if ((rgvvalue == aGVStation.Motherinlaw) && Equipmentvalue == 1 && RgvAutovalue == 1)
+                        {
+                            rgvStoResponse.code = 0;
+                            // Each item replaces data, so for a multi-item query only the last
+                            // item's result is returned.
+                            rgvStoResponse.data = new List<RgvOperation> {new RgvOperation { 
+                                rgvTag=item.rgvTag,type=item.type,status=1
+                            } };
+                        }
+                        else 
+                        {
+                            rgvStoResponse.code = 0;
+                            rgvStoResponse.data = new List<RgvOperation> {new RgvOperation {
+                                rgvTag=item.rgvTag,type=item.type,status=0
+                            } };
+                        }
+                    }
+                    else if (item.type == "put")
+                    {
+                        // The put check uses the same position and automatic-mode test as pick. It
+                        // differs only in needing equipment status 0, and it returns status 2 when
+                        // ready.
+                        AGVStation aGVStation = _gvStationService.Corridorequipment(item.rgvTag);
+                        var rgvvalue = spe.Communicator.Read<Int16>(rgvlocation.DeviceProAddress);//位置信息 
+
+                        List<DeviceProDTO> rgvAllPrograms2 = spe.DeviceProDTOs;
+                        DeviceProDTO EquipmentStatus = rgvAllPrograms2.FirstOrDefault(x => x.DeviceChildCode == item.rgvTag && x.DeviceProParamName == "RgvEquipmentStatus" && x.DeviceProParamType == "RgvEquipmentStatus");
+                        DeviceProDTO RgvAutoStatus = rgvAllPrograms2.FirstOrDefault(x => x.DeviceChildCode == item.rgvTag && x.DeviceProParamName == "RgvCraneAutoStatus" && x.DeviceProParamType == "RgvCraneAutoStatus");
+
+
+                        var Equipmentvalue = spe.Communicator.Read<Int16>(EquipmentStatus.DeviceProAddress);
+                        var RgvAutovalue = spe.Communicator.Read<Int16>(RgvAutoStatus.DeviceProAddress);
+                        if ((aGVStation.Motherinlaw == rgvvalue) && Equipmentvalue == 0 && RgvAutovalue == 1)
+                        {
+                            rgvStoResponse.code = 0;
+                            rgvStoResponse.data = new List<RgvOperation> {new RgvOperation {
+                                rgvTag=item.rgvTag,type=item.type,status=2
+                            } };
+                        }
+                        else 
+                        {
+                            rgvStoResponse.code = 0;
+                            rgvStoResponse.data = new List<RgvOperation> {new RgvOperation {
+                                rgvTag=item.rgvTag,type=item.type,status=0
+                            } };
+                        }
+
+                    }
+                    else
+                    {
+                        rgvStoResponse.code = 1;
+                        rgvStoResponse.msg = "明和WCS接收的参数类型错误，实际接收值为：" + item.type;
+                    }
+                }
+
+
+                return rgvStoResponse;
+            }
+            catch (Exception e)
+            {
+                rgvStoResponse.code = 1;
+                rgvStoResponse.msg = $"明和WCS接口错误：{e.Message}";
+                return rgvStoResponse;
+            }
+        }
+
+        /// <summary>
+        /// 堆垛机取放货位置查询
+        /// </summary>
+        public ExpoReverse StkPickPutStatus(SCstatusReception sCstatus)
+        {
+
+            ExpoReverse expoReverse = new ExpoReverse();
+            try
+            {
+                foreach (var item in sCstatus.data)
+                {
+                    if (sCstatus == null)
+                    {
+
+                        expoReverse.code = 1;
+                        expoReverse.msg = $"明和WCS接收到的参数为空，请检查";
+                        return expoReverse;
+                    }
+                    if (item.rgvTag == null)
+                    {
+                        expoReverse.code = 1;
+                        expoReverse.msg = $"明和WCS接收到RGV编号为空，请检查";
+                        return expoReverse;
+                    }
+                    // For pick, status 1 moves the matching inbound task from 290 to 293. Status 2
+                    // then moves it from 293 to 295 and archives and removes it. The two calls
+                    // must arrive in that order.
+                    if (item.type == "pick")
+                    {
+                        if (item.status == 1)
+                        {
+                            var dt_task = BaseDal.QueryFirst(x => x.TaskType == 200 && x.TaskState == 290 && x.Roadway == item.rgvTag);
+                            if (dt_task == null)
+                            {
+
+                                expoReverse.code = 1;
+                                expoReverse.msg = $"明和WCS未找到需要取货的任务";
+                                return expoReverse;
+                            }
+                            dt_task.TaskState = 293;
+                            BaseDal.UpdateData(dt_task);
+                            expoReverse.code = 0;
+                        }
+                        else if (item.status == 2)
+                        {
+                            var dt_task = BaseDal.QueryFirst(x => x.TaskType == 200 && x.TaskState == 293 && x.Roadway == item.rgvTag);
+                            if (dt_task == null)
+                            {
+
+                                expoReverse.code = 1;
+                                expoReverse.msg = $"明和WCS未找到需要取货的任务";
+                                return expoReverse;
+                            }
+                            dt_task.TaskState = 295;
+                            // The history row is written with state 295 before the live row is
+                            // deleted. There is no transaction, so a failed delete leaves the task
+                            // in both tables.
+                            AutomaticTaskCompleted(dt_task);
+                            BaseDal.DeleteData(dt_task);
+                            expoReverse.code = 0;
+                        }
+                    }
+                    else if (item.type == "put")
+                    {
+
+                        // A put report is acknowledged without changing any task.
+                        expoReverse.code = 0;
+                    }
+                    else
+                    {
+                        expoReverse.code = 1;
+                        expoReverse.msg =$"明和WCS接收的参数类型错误，实际接收值为：" + item.type;
+                    }
+                }
+
+
+                return expoReverse;
+            }
+            catch (Exception e)
+            {
+                expoReverse.code = 1;
+                expoReverse.msg = $"明和WCS接口错误：{e.Message}";
+                return expoReverse;
+            }
+        }
+        /// <summary>
+        /// 堆垛机/输送机累计报警状态同步
+        /// </summary>
+        public ExpoReverse StkErrorStatus(SCErrorStatusReception sCErrorStatus)
+        {
+
+            ExpoReverse expoReverse = new ExpoReverse();
+            try
+            {
+                if (sCErrorStatus == null)
+                {
+
+                    expoReverse.code = 1;
+                    expoReverse.msg = $"明和WCS接收到的参数为空，请检查";
+                    return expoReverse;
+                }
+                List<EquipmentStatus> aGVStations = new List<EquipmentStatus>();
+                List<EquipmentStatus> equipmentStatuses = _equipmentStatus.GetEquipmentStatus();
+                foreach (var item in sCErrorStatus.data)
+                {
+                    // Only equipment entries whose status actually changed are collected, and all
+                    // of them are written in one update. A stacker name with no entry makes
+                    // equipmentStatus null, and the catch reports that.
+                    EquipmentStatus equipmentStatus = equipmentStatuses.Find(x => x.Equipment_Number == item.stackerName);
+                    if (equipmentStatus.Equipment_Status != item.errorStatus)
+                    {
+                        equipmentStatus.Equipment_Status = item.errorStatus;
+                        aGVStations.Add(equipmentStatus);
+                    }
+
+                }
+                if (aGVStations.Count > 0)
+                {
+                    _equipmentStatus.UpdateData(aGVStations);
+                }
+                expoReverse.code = 0;
+                return expoReverse;
+            }
+            catch (Exception e)
+            {
+                WriteLog.Write_Log("设备状态更改", "堆垛机状态更改", "异常", e.Message);
+                expoReverse.code = 1;
+                expoReverse.msg = $"明和WCS接口错误：{e.Message}";
+                return expoReverse;
+            }
+        }
+
+        /// <summary>
+        /// 任务取消
+        /// </summary>
+        public ExpoReverse TaskCancel(TaskcanceledReception taskcanceled)
+        {
+
+            ExpoReverse expoReverse = new ExpoReverse();
+            try
+            {
+                // Only inbound tasks are loaded, so outbound task numbers always come back as not
+                // found.
+                List<Dt_Task> tasks = BaseDal.QueryData(x => x.TaskType == 200).ToList();
+                foreach (var item in taskcanceled.data)
+                {
+                    if (taskcanceled == null)
+                    {
+
+                        expoReverse.code = 1;
+                        expoReverse.msg = $"明和WCS接收到的参数为空，请检查";
+                        return expoReverse;
+                    }
+                    Dt_Task dt_Task = tasks.FirstOrDefault(x => x.TaskNum == item.taskNo);
+                    if (dt_Task != null)
+                    {
+
+                        // A task can only be cancelled while it is still at creation state 200. It
+                        // is archived with 298 and then removed. Any other state stops the batch
+                        // with code 0 and a message.
+                        if (dt_Task.TaskState == 200)
+                        {
+                            dt_Task.TaskState = 298;
+                            _task_HtyService.AddTaskHty(dt_Task);
+                            BaseDal.DeleteData(dt_Task);
+                            expoReverse.code = 0;
+
+                            WriteLog.Write_Log("兰剑调取任务取消信息", "任务取消", "信息", $"任务号：{dt_Task.TaskNum}，已取消");
+                        }
+                        else
+                        {
+                            expoReverse.code = 0;
+                            expoReverse.msg = $"当前任务已在执行中，不可取消！任务号：{item.taskNo}";
+                            return expoReverse;
+                        }
+
+                    }
+                    else
+                    {
+
+                        expoReverse.code = 0;
+                        expoReverse.msg = $"未找到入库任务，任务号：{item.taskNo}";
+                        return expoReverse;
+                    }
+
+                }
+
+
+
+                return expoReverse;
+            }
+            catch (Exception e)
+            {
+                expoReverse.code = 1;
+                expoReverse.msg = $"明和WCS接口错误：{e.Message}";
+                return expoReverse;
+            }
+        }
+
+
+        /// <summary>
+        /// 兰剑WCS堆垛机运行情况查询
+        /// </summary>
+        public WebResponseContent StkRunStatus()
+        {
+            WebResponseContent webResponseContent = new WebResponseContent();
+
+            StkRunStatusReception txstrs = new StkRunStatusReception()
+            {
+                data = new List<StkRunStatusData>() { new StkRunStatusData() { stackerName = "ALL" } }
+
+            };
+            var StkRunStatusRt = HttpHelper.Post<StkRunStatusReturns>(urlLanJianWCSAPI + LanJianStkRunStatus, txstrs, "查询堆垛机运行状态");
+            if (StkRunStatusRt.code == 0)
+            {
+                // Only the first entry of the reply is checked. The request asks for "ALL", and a
+                // run status of 0 is treated as every stacker being idle.
+                if (StkRunStatusRt.data[0].runStatus == 0)
+                {
+                    return webResponseContent.OK();
+                }
+                else
+                {
+                    return webResponseContent.Error("有堆垛机在运行中，不可限制");
+                }
+            }
+            else
+            {
+                WriteLog.Write_Log("堆垛机运行状态查询", "状态查询失败", "接口调取失败", $"返回内容：{StkRunStatusRt.msg}");
+            }
+            return webResponseContent.Error("调取兰剑WCS失败！，返回内容：" + StkRunStatusRt.msg);
+        }
+
+        /// <summary>
+        /// 入WMS库任务结果反馈接口
+        /// </summary>
+        public WebResponseContent TaskResultIn(string taskNo, string finalAddress, int status, string remark)
+        {
+            WebResponseContent webResponseContent = new WebResponseContent();
+
+            TaskfeedbackResponse txstrs = new TaskfeedbackResponse()
+            {
+                data = new List<TaskfeedbackData>() {new TaskfeedbackData()
+                {
+                    taskNo =taskNo,
+                    type=1,//入库反馈
+                    finalAddress =finalAddress,
+                    status =status,
+                    remark=remark,
+                } }
+
+            };
+            var StkRunStatusRt = HttpHelper.Post<StkRunStatusReturns>(urlLanJianWCSAPI + LanJiantaskResult, txstrs, "任务反馈接口");
+
+            // Both outcomes return OK. A failed upload is only visible in the message and the log,
+            // so callers never see an error status from this method.
+            if (StkRunStatusRt.code == 0)
+            {
+                WriteLog.Write_Log("入库任务上传情况", "正常上传", "内容信息", $"任务编号：{taskNo},目标地址：{finalAddress}，上传状态：{status}，信息内容：{remark}");
+                webResponseContent.OK("上传成功");
+            }
+            else
+            {
+                WriteLog.Write_Log("入库任务上传情况", "上传失败", "内容信息", $"任务编号：{taskNo},目标地址：{finalAddress}，上传状态：{status}，信息内容：{remark}=====》上传失败，原因：{StkRunStatusRt.msg}");
+                webResponseContent.OK("上传失败，原因：" + StkRunStatusRt.msg);
+            }
+            return webResponseContent;
+        }
+
+        /// <summary>
+        /// 出WMS库任务结果反馈接口
+        /// </summary>
+        public WebResponseContent TaskResultOut(string taskNo, string finalAddress, int status, string remark)
+        {
+            WebResponseContent webResponseContent = new WebResponseContent();
+
+            TaskfeedbackResponse txstrs = new TaskfeedbackResponse()
+            {
+                data = new List<TaskfeedbackData>() {new TaskfeedbackData()
+                {
+                    taskNo =taskNo,
+                    type=2,//出库反馈
+                    finalAddress =finalAddress,
+                    status =status,
+                    remark=remark,
+                } }
+
+            };
+            var StkRunStatusRt = HttpHelper.Post<StkRunStatusReturns>(urlLanJianWCSAPI + LanJiantaskResult, txstrs, "任务反馈接口");
+
+            if (StkRunStatusRt.code == 0)
+            {
+                WriteLog.Write_Log("出库任务上传情况", "正常上传", "内容信息", $"任务编号：{taskNo},目标地址：{finalAddress}，上传状态：{status}，信息内容：{remark}");
+                webResponseContent.OK("上传成功");
+            }
+            else
+            {
+                WriteLog.Write_Log("出库任务上传情况", "上传失败", "内容信息", $"任务编号：{taskNo},目标地址：{finalAddress}，上传状态：{status}，信息内容：{remark}=====》上传失败，原因：{StkRunStatusRt.msg}");
+                webResponseContent.OK("上传失败，原因：" + StkRunStatusRt.msg);
+            }
+            return webResponseContent;
+        }
+
+
+        /// <summary>
+        /// 任务自动完成，调度跳转到完成按钮
+        /// </summary>
+        /// <param name="dt_task">任务</param>
+        /// <returns></returns>
+        public WebResponseContent AutomaticTaskCompleted(Dt_Task dt_task)
+        {
+
+            try
+            {
+                // This archives a snapshot of the task under the current user with the remark
+                // "自动完成". It does not delete the live task; callers do that afterwards.
+                var Task = new Dt_Task_hty()
+                {
+                    TaskNum = dt_task.TaskNum,
+                    PalletCode = dt_task.PalletCode,
+                    Roadway = dt_task.Roadway,
+                    TaskType = dt_task.TaskType,
+                    TaskState = dt_task.TaskState,                
+                    SourceAddress = dt_task.SourceAddress,
+                    TargetAddress = dt_task.TargetAddress,
+                    CurrentAddress = dt_task.CurrentAddress,
+                    NextAddress = dt_task.NextAddress,
+                    WMSId = dt_task.WMSId,
+                    Dispatchertime = dt_task.Dispatchertime,
+                    Remark = "自动完成",
+                };
+                Task.Creater =  App.User.UserName;
+                Task.CreateDate = DateTime.Now;
+                Task.RGVTaskType = dt_task.RGVTaskType;
+                Task.RGVCurrentexecution = dt_task.RGVCurrentexecution;
+                _task_HtyService.AddData(Task);
+                return WebResponseContent.Instance.OK();
+            }
+            catch (Exception)
+            {
+                return WebResponseContent.Instance.Error("任务完成失败！");
+            }
+        }
+
+        /// <summary>
+        /// 手动完成任务或者自动完成任务
+        /// </summary>
+        /// <param name="id">任务号</param>
+        /// <param name="CompletionType">完成类型: 1代表手动完成,2代表自动完成</param>
+        /// <returns></returns>
+        public WebResponseContent CompletedManually(int id, int CompletionType)
+        {
+
+            var _db = BaseDal.Db as SqlSugarClient;
+
+            try
+            {
+                // The transaction wraps the history insert and the task delete so they commit or
+                // roll back together. Every early return must call RollbackTran first, or the
+                // transaction stays open on this client.
+                _db.Ado.BeginTran();//开启事务来处理
+                // The lookup here matches on TaskId, the table key, while NextStepeXecuted and the
+                // upstream handlers match on TaskNum. Callers must pass the key, not the task
+                // number.
+                var Task = BaseDal.QueryData().Where(x => x.TaskId == id).FirstOrDefault();
+                if (Task == null)
+                {
+                    _db.Ado.RollbackTran();
+                    return WebResponseContent.Instance.Error("未查询到任务");
+                }
+
+                string Remark = CompletionType == 1 ? "人工手动完成" : "自动完成";
+
+                var tashhty = _task_HtyService.AddData(new Dt_Task_hty()
+                {
+                    TaskNum = Task.TaskNum,
+                    PalletCode = Task.PalletCode,
+                    Roadway = Task.Roadway,
+                    TaskType = Task.TaskType,
+                    TaskState = Task.TaskState,
+                    SourceAddress = Task.SourceAddress,
+                    TargetAddress = Task.TargetAddress,
+                    CurrentAddress = Task.CurrentAddress,
+                    NextAddress = Task.NextAddress,
+                    WMSId = Task.WMSId,
+                    Dispatchertime = Task.Dispatchertime,
+                    Remark = Remark,
+                    Creater = App.User.UserName,
+                    CreateDate = DateTime.Now,
+                    RGVTaskType = Task.RGVTaskType,
+                    RGVCurrentexecution=Task.RGVCurrentexecution
+                });
+
+                if (!tashhty.Status)
+                {
+                    _db.Ado.RollbackTran();
+                    return WebResponseContent.Instance.Error(Remark + "失败！");
+
+                }
+
+                // Addresses "1001" and "1002" take priority over the task type. A task headed to
+                // either of them is always reported as inbound with status 3 and its destination,
+                // even if it is an outbound task. Only after that do the type-based branches
+                // apply.
+                if (Task.NextAddress == "1001" || Task.NextAddress == "1002")
+                {
+                    // The upstream report is an HTTP call and sits outside the database
+                    // transaction. If the delete below fails and the transaction rolls back, the
+                    // report has still gone out.
+                    TaskResultIn(Task.LJTaskNum.ToString(), Task.NextAddress, 3, "手动完成");
+                }
+                else if (Task.TaskType == 200 && Task.NextAddress != "1001" && Task.NextAddress != "1002")
+                {
+                    TaskResultIn(Task.LJTaskNum.ToString(), "", 2, "手动完成");
+                }
+                else if (Task.TaskType == 100)
+                {
+                    TaskResultOut(Task.LJTaskNum.ToString(), Task.NextAddress, 2, "手动完成");//出库任务带目标地址回复
+                }
+
+                // The history row is written before the live task is deleted, inside one
+                // transaction. A failed delete rolls back the history row too, so the task never
+                // exists in both tables or in neither.
+                var RequestData = BaseDal.DeleteData(Task);
+                if (!RequestData)
+                {
+                    _db.Ado.RollbackTran();
+                    return WebResponseContent.Instance.Error("删除任务失败所有操作回滚！");
+                }
+                _db.Ado.CommitTran();
+                return WebResponseContent.Instance.OK(Remark + "成功！");
+            }
+            catch (Exception)
+            {
+                _db.Ado.RollbackTran();
+                return WebResponseContent.Instance.Error("任务完成失败！");
+            }
+
+
+        }
+
+        /// <summary>
+        /// 手动取消并删除任务
+        /// </summary>
+        /// <param name="id">任务号</param>
+        /// <returns></returns>
+        public WebResponseContent MHWCSTaskCancel(int id)
+        {
+
+            // This handles a manual cancel and follows the same transaction shape as
+            // CompletedManually. It writes history, reports upstream, deletes the live task, and
+            // commits only if the delete succeeded.
+            var _db = BaseDal.Db as SqlSugarClient;
+            try
+            {
+                _db.Ado.BeginTran();//开启事务来处理
+                var Task = BaseDal.QueryData().Where(x => x.TaskId == id).FirstOrDefault();
+                if (Task == null)
+                {
+                    _db.Ado.RollbackTran();
+                    return WebResponseContent.Instance.Error("未查询到任务");
+                }
+                Dt_Task_hty hty = new Dt_Task_hty();
+                hty.TaskNum = Task.TaskNum;
+                hty.PalletCode = Task.PalletCode;
+                hty.Roadway = Task.Roadway;
+                hty.TaskType = Task.TaskType;
+                // The history state depends on the task type, not the current state. Inbound types
+                // (200 and above) record 298 and everything else records 198. This pairs with the
+                // 200/100 split used throughout this class.
+                hty.TaskState = Task.TaskType >= 200 ? 298 : 198;
+                hty.SourceAddress = Task.SourceAddress;
+                hty.TargetAddress = Task.TargetAddress;
+                hty.CurrentAddress = Task.CurrentAddress;
+                hty.NextAddress = Task.NextAddress;
+                hty.WMSId = Task.WMSId;
+                hty.Dispatchertime = Task.Dispatchertime;
+                hty.Remark = $"人工手动取消任务";
+                hty.Creater = App.User.UserName;
+                hty.CreateDate = DateTime.Now;
+                hty.RGVTaskType = Task.RGVTaskType;
+                hty.RGVCurrentexecution = Task.RGVCurrentexecution;
+                var tashhty = _task_HtyService.AddData(hty);
+
+                if (!tashhty.Status)
+                {
+                    _db.Ado.RollbackTran();
+                    return WebResponseContent.Instance.Error("取消任务失败！");
+
+                }
+
+                // This uses the same branch order as CompletedManually. Destinations "1001"/"1002"
+                // are checked first, then inbound, then everything else as outbound. Every
+                // cancellation reports status 3 upstream.
+                if (Task.NextAddress == "1001" || Task.NextAddress == "1002")
+                {
+                    TaskResultIn(Task.LJTaskNum.ToString(), Task.NextAddress, 3, "任务取消");
+                }
+                else if (Task.TaskType == 200)
+                {
+                    TaskResultIn(Task.LJTaskNum.ToString(), "", 3, "任务取消");
+                }
+                else
+                {
+                    TaskResultOut(Task.LJTaskNum.ToString(), Task.NextAddress, 3, "任务取消");//出库任务带目标地址回复
+                }
+
+                var RequestData = BaseDal.DeleteData(Task);
+                if (!RequestData)
+                {
+                    _db.Ado.RollbackTran();
+                    return WebResponseContent.Instance.Error("删除任务失败所有操作回滚！");
+                }
+                _db.Ado.CommitTran();
+                return WebResponseContent.Instance.OK("取消任务成功！");
+            }
+            catch (Exception)
+            {
+                _db.Ado.RollbackTran();
+                return WebResponseContent.Instance.Error("取消任务失败！");
+            }
+
+        }
+
+        /// <summary>
+        /// 手动任务执行下一步
+        /// </summary>
+        /// <param name="taskid">任务号</param>
+        /// <returns></returns>
+        public WebResponseContent NextStepeXecuted(int taskid)
+        {
+            WebResponseContent webResponseContent = new WebResponseContent();
+            // This lookup matches on TaskNum, unlike CompletedManually and MHWCSTaskCancel, which
+            // match on TaskId.
+            var Task = BaseDal.QueryData().Where(x => x.TaskNum == taskid).FirstOrDefault();
+            if (Task == null)
+            {
+                return WebResponseContent.Instance.Error("未查询到任务");
+            }
+            // The states listed here are the ones UpdateTaskStatusToNext moves to the following
+            // enum step. The states in the second list are the ones that UpdateTaskStatus routes
+            // through HandleInboundTask or HandleOutboundTask. A state added to either state
+            // machine must be added here, or the manual next-step action rejects it.
+            switch (Task.TaskState)
+            {
+                case 100:
+                case 115:
+                case 125:
+                case 135:
+                case 145:
+                case 200:
+                case 215:
+                case 225:
+                case 235:
+                case 245:
+                    webResponseContent = UpdateTaskStatusToNext(Task);
+                    break;
+                case 110:
+                case 120:
+                case 130:
+                case 140:
+                case 150:
+                case 210:
+                case 220:
+                case 230:
+                case 240:
+                case 260:
+                    webResponseContent = UpdateTaskStatus(Task.TaskNum);
+                    break;
+                // 290 is the inbound state where the task waits at the station for the pick/put
+                // handshake in StkPickPutStatus. That handshake moves it to 293 and then 295, so
+                // the manual step is refused here.
+                case 290:
+                    return WebResponseContent.Instance.Error("RGV部分任务已走位,不可往下执行");
+
+                default:
+                    return WebResponseContent.Instance.Error("任务状态错误，执行下一步失败");
+
+            }
+            return webResponseContent;
+        }
+    }
+}
