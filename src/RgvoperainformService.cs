@@ -7,7 +7,6 @@ using Microsoft.Extensions.DependencyInjection;
 using DORDEBEXWCS_QuartzJob.DTO;
 using DORDEBEXWCS_Core;
 using DORDEBEXWCS_Core.BaseServices;
-using DORDEBEXWCS_Core.Enums;
 using DORDEBEXWCS_ISystemServices;
 using DORDEBEXWCS_ITaskInfoRepository;
 using DORDEBEXWCS_ITaskInfoService;

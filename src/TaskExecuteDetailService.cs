@@ -7,7 +7,6 @@ using System.Reflection;
 using DORDEBEXWCS_Common.TaskEnum;
 using DORDEBEXWCS_Core;
 using DORDEBEXWCS_Core.BaseServices;
-using DORDEBEXWCS_DTO.Task;
 using DORDEBEXWCS_ITaskInfoRepository;
 using DORDEBEXWCS_ITaskInfoService;
 using DORDEBEXWCS_Model.Models;
