@@ -43,6 +43,8 @@ namespace DalreVan
             }
             int taskNum = task.TaskNum;
             int taskState = task.TaskState;
+            // A row recorded while the task is suspended is not normal, so recovery skips it.
+            flag = taskState != (int)TaskInStatusEnum.InPending && taskState != (int)TaskOutStatusEnum.OutPending;
             int taskType= task.RGVTaskType;
             // The state label always comes from the inbound status enum, whatever direction the
             // task has.
@@ -226,11 +228,12 @@ namespace DalreVan
                     lastIndex = stateList.IndexOf(taskState) + 1;
                 }
                 // 获取第一个结果
-                var currentAddress = query.CurrentAddress;
-                var nextAddress = query.NextAddress;
-                var RGVTaskType = query.RGVTaskType.ToString();
+                var currentAddress = query != null ? query.CurrentAddress : dt_Task_Hty.CurrentAddress;
+                var nextAddress = query != null ? query.NextAddress : dt_Task_Hty.NextAddress;
+                var RGVTaskType = (query != null ? query.RGVTaskType : dt_Task_Hty.RGVTaskType).ToString();
                 // The labels list and lastIndex let the caller draw the progress steps. The
-                // addresses and RGV type come from the live task row.
+                // addresses and RGV type come from the live task row, or from the history row
+                // for an archived task.
                 responseContent = WebResponseContent.Instance.OK(null, new { lastIndex, detailList = lists,currentAddress, nextAddress, RGVTaskType });
             }
             catch (Exception)

@@ -57,6 +57,12 @@ namespace DalreVan.Tests
             return upstream.Urls.First() + "/";
         }
 
+        /// <summary>
+        /// The last task result the upstream stand-in took for this upstream task number.
+        /// </summary>
+        public static JsonElement Result(int upstreamNumber) => UpstreamStub.Received.Select(body => JsonDocument.Parse(body).RootElement.GetProperty("data")[0])
+            .Last(x => x.GetProperty("taskNo").GetString() == upstreamNumber.ToString());
+
         public void PointUpstreamAt(string url) => Services.GetRequiredService<IConfiguration>()["urlLanJianWCSAPI"] = url;
 
         public static int NewUpstreamNumber() => Interlocked.Increment(ref _upstreamNumber);
