@@ -123,7 +123,7 @@ namespace DalreVan
                     // A duplicate upstream task number stops the whole batch at the first repeat.
                     // Items before it stay created, because there is no transaction around the
                     // loop.
-                    var dt_task = BaseDal.QueryFirst(x => x.TaskNum == item.taskNo);
+                    var dt_task = BaseDal.QueryFirst(x => x.LJTaskNum == item.taskNo);
                     if (dt_task != null)
                     {
                         expoReverse.code = 1;
@@ -1469,7 +1469,7 @@ namespace DalreVan
                         expoReverse.msg = $"明和WCS接收到的参数为空，请检查";
                         return expoReverse;
                     }
-                    Dt_Task dt_Task = tasks.FirstOrDefault(x => x.TaskNum == item.taskNo);
+                    Dt_Task dt_Task = tasks.FirstOrDefault(x => x.LJTaskNum == item.taskNo);
                     if (dt_Task != null)
                     {
 
