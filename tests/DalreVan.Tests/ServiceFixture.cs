@@ -87,7 +87,7 @@ namespace DalreVan.Tests
         {
             int upstreamNumber = NewUpstreamNumber();
             await Post("/api/Task/TaskInstruction", new { data = new[] { new { taskNo = upstreamNumber, type, containerNo = "P" + upstreamNumber, startAddress, endAddress, priority } } });
-            return Repository<ITaskRepository>().QueryFirst(x => x.LJTaskNum == upstreamNumber);
+            return Resolve<ITaskRepository>().QueryFirst(x => x.LJTaskNum == upstreamNumber);
         }
 
         /// <summary>
@@ -103,17 +103,17 @@ namespace DalreVan.Tests
             return task;
         }
 
-        public T Repository<T>() => Services.CreateScope().ServiceProvider.GetRequiredService<T>();
+        public T Resolve<T>() => Services.CreateScope().ServiceProvider.GetRequiredService<T>();
 
-        public Dt_Task Live(int taskNum) => Repository<ITaskRepository>().QueryFirst(x => x.TaskNum == taskNum);
+        public Dt_Task Live(int taskNum) => Resolve<ITaskRepository>().QueryFirst(x => x.TaskNum == taskNum);
 
-        public Dt_Task_hty History(int taskNum) => Repository<ITask_HtyRepository>().QueryFirst(x => x.TaskNum == taskNum);
+        public Dt_Task_hty History(int taskNum) => Resolve<ITask_HtyRepository>().QueryFirst(x => x.TaskNum == taskNum);
 
         public Dt_Task Insert(Dt_Task task)
         {
-            task.TaskNum = Repository<ITaskRepository>().GetTaskNo().Result;
+            task.TaskNum = Resolve<ITaskRepository>().GetTaskNo().Result;
             task.LJTaskNum = NewUpstreamNumber();
-            Repository<ITaskRepository>().AddData(task);
+            Resolve<ITaskRepository>().AddData(task);
             return task;
         }
 

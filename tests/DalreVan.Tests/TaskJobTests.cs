@@ -203,24 +203,24 @@ namespace DalreVan.Tests
         {
             Dt_Task first = await _service.SendTask(1, "1000", "1");
             Dt_Task second = await _service.SendTask(1, "1000", "1");
-            var details = _service.Repository<ITaskExecuteDetailService>();
+            var details = _service.Resolve<ITaskExecuteDetailService>();
 
             details.AddTaskExecuteDetail(new List<int> { first.TaskNum, 999999, second.TaskNum }, "batch");
-            Assert.All(new[] { first, second }, task => Assert.Empty(_service.Repository<ITaskExecuteDetailRepository>().QueryData(x => x.TaskNum == task.TaskNum && x.Description == "batch")));
+            Assert.All(new[] { first, second }, task => Assert.Empty(_service.Resolve<ITaskExecuteDetailRepository>().QueryData(x => x.TaskNum == task.TaskNum && x.Description == "batch")));
             details.AddTaskExecuteDetail(new List<int> { first.TaskNum, second.TaskNum }, "batch");
 
-            Assert.All(new[] { first, second }, task => Assert.Single(_service.Repository<ITaskExecuteDetailRepository>().QueryData(x => x.TaskNum == task.TaskNum && x.Description == "batch")));
+            Assert.All(new[] { first, second }, task => Assert.Single(_service.Resolve<ITaskExecuteDetailRepository>().QueryData(x => x.TaskNum == task.TaskNum && x.Description == "batch")));
         }
 
         [Fact]
         public void The_history_job_purges_rows_created_more_than_30_days_ago()
         {
-            var history = _service.Repository<ITask_HtyRepository>();
+            var history = _service.Resolve<ITask_HtyRepository>();
             var old = new Dt_Task_hty { TaskNum = 900001, CreateDate = DateTime.Now.AddDays(-31) };
             var recent = new Dt_Task_hty { TaskNum = 900002, CreateDate = DateTime.Now.AddDays(-29) };
             history.AddData(new List<Dt_Task_hty> { old, recent });
 
-            _service.Repository<ITask_HtyService>().Task_Hty_Job();
+            _service.Resolve<ITask_HtyService>().Task_Hty_Job();
 
             Assert.Null(_service.History(900001));
             Assert.NotNull(_service.History(900002));
@@ -229,14 +229,14 @@ namespace DalreVan.Tests
         [Fact]
         public void The_stacker_queue_gives_the_lower_grade_then_the_older_task_unless_a_higher_one_needs_the_mother_car()
         {
-            var queue = _service.Repository<ITaskService>();
+            var queue = _service.Resolve<ITaskService>();
             var lane = new AGVStation { ChildPosiDeviceCode = "RGVQ1" };
             var station = new AGVStation { Station_Area = 3, MotherCarDeviceCode = 9001, HCJStorageaddress = 9002 };
             Dt_Task older = _service.Insert(new Dt_Task { Roadway = "RGVQ1", RGVTaskType = 3, TaskState = 100, Grade = 5, CreateDate = DateTime.Now.AddMinutes(-5) });
             _service.Insert(new Dt_Task { Roadway = "RGVQ1", RGVTaskType = 3, TaskState = 100, Grade = 5 });
             Dt_Task urgent = _service.Insert(new Dt_Task { Roadway = "RGVQ1", RGVTaskType = 3, TaskState = 100, Grade = 3 });
             Assert.Equal(urgent.TaskNum, queue.QueryStackerCraneTask(lane, station).TaskNum);
-            _service.Repository<ITaskRepository>().DeleteData(_service.Live(urgent.TaskNum));
+            _service.Resolve<ITaskRepository>().DeleteData(_service.Live(urgent.TaskNum));
             Assert.Equal(older.TaskNum, queue.QueryStackerCraneTask(lane, station).TaskNum);
 
             _service.Insert(new Dt_Task { Roadway = "RGVQ2", RGVTaskType = 3, TaskState = 100, Grade = 1, NextAddress = "9001" });

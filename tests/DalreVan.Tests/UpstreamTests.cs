@@ -18,7 +18,7 @@ namespace DalreVan.Tests
 
         private static object Item(int taskNo, int type, string startAddress) => new { taskNo, type, containerNo = "C" + taskNo, startAddress, endAddress = "1", priority = 1 };
 
-        private List<Dt_Task> Received(int upstreamNumber) => _service.Repository<ITaskRepository>().QueryData(x => x.LJTaskNum == upstreamNumber);
+        private List<Dt_Task> Received(int upstreamNumber) => _service.Resolve<ITaskRepository>().QueryData(x => x.LJTaskNum == upstreamNumber);
 
         private static (int, string) Reply(JsonElement reply) => (reply.GetProperty("code").GetInt32(), reply.GetProperty("msg").GetString());
 
@@ -94,7 +94,7 @@ namespace DalreVan.Tests
             var unknown = Reply(await _service.Post("/api/Task/StkErrorStatus", new { data = new[] { new { stackerName = "SC99", errorStatus = 4 } } }));
 
             Assert.Equal(0, ok.Item1);
-            Assert.Equal(4, _service.Repository<IEquipmentStatusService>().GetEquipmentStatus().Single(x => x.Equipment_Number == "SC02").Equipment_Status);
+            Assert.Equal(4, _service.Resolve<IEquipmentStatusService>().GetEquipmentStatus().Single(x => x.Equipment_Number == "SC02").Equipment_Status);
             Assert.Equal(1, unknown.Item1);
         }
 
