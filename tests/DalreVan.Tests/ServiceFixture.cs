@@ -136,15 +136,17 @@ namespace DalreVan.Tests
                 .SelectMany(x => x).Single(x => x.DeviceChildCode == childCode && x.DeviceProParamName == name && x.DeviceProParamType == type).DeviceProAddress;
         }
 
+        private Dictionary<string, long> PlcMemory() =>
+            File.Exists(PlcFile) ? JsonSerializer.Deserialize<Dictionary<string, long>>(File.ReadAllText(PlcFile)) : new Dictionary<string, long>();
+
         public long ReadPlc(string rgv, string name, string type = "DeviceCommand")
         {
-            var memory = File.Exists(PlcFile) ? JsonSerializer.Deserialize<Dictionary<string, long>>(File.ReadAllText(PlcFile)) : new Dictionary<string, long>();
-            return memory.GetValueOrDefault(Address(rgv, name, type));
+            return PlcMemory().GetValueOrDefault(Address(rgv, name, type));
         }
 
         public void SetPlc(string rgv, string name, string type, long value)
         {
-            var memory = File.Exists(PlcFile) ? JsonSerializer.Deserialize<Dictionary<string, long>>(File.ReadAllText(PlcFile)) : new Dictionary<string, long>();
+            var memory = PlcMemory();
             memory[Address(rgv, name, type)] = value;
             File.WriteAllText(PlcFile, JsonSerializer.Serialize(memory));
         }
