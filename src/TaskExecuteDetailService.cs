@@ -94,7 +94,7 @@ namespace DalreVan
                     //判断是不是异常任务 是True 否false
                     if (!int.TryParse(Enum.Parse<TaskOutStatusEnum>(taskState.ToString()).ToString(), out int type))
                     {
-                        if (type > 190)
+                        if (taskState > 190)
                         {
                             flag = false;
                         }

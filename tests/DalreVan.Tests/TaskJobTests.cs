@@ -203,13 +203,17 @@ namespace DalreVan.Tests
         {
             Dt_Task first = await _service.SendTask(1, "1000", "1");
             Dt_Task second = await _service.SendTask(1, "1000", "1");
+            Dt_Task suspended = await _service.SendTask(2, "1", "");
+            await _service.Post($"/api/Task/UpdateTaskExceptionMessage?taskNum={suspended.TaskNum}&message=blocked");
             var details = _service.Resolve<ITaskExecuteDetailService>();
+            List<Dt_TaskExecuteDetail> BatchRows(Dt_Task task) => _service.Resolve<ITaskExecuteDetailRepository>().QueryData(x => x.TaskNum == task.TaskNum && x.Description == "batch");
 
             details.AddTaskExecuteDetail(new List<int> { first.TaskNum, 999999, second.TaskNum }, "batch");
-            Assert.All(new[] { first, second }, task => Assert.Empty(_service.Resolve<ITaskExecuteDetailRepository>().QueryData(x => x.TaskNum == task.TaskNum && x.Description == "batch")));
-            details.AddTaskExecuteDetail(new List<int> { first.TaskNum, second.TaskNum }, "batch");
+            Assert.All(new[] { first, second }, task => Assert.Empty(BatchRows(task)));
+            details.AddTaskExecuteDetail(new List<int> { first.TaskNum, second.TaskNum, suspended.TaskNum }, "batch");
 
-            Assert.All(new[] { first, second }, task => Assert.Single(_service.Resolve<ITaskExecuteDetailRepository>().QueryData(x => x.TaskNum == task.TaskNum && x.Description == "batch")));
+            Assert.All(new[] { first, second }, task => Assert.True(Assert.Single(BatchRows(task)).IsNormal));
+            Assert.False(Assert.Single(BatchRows(suspended)).IsNormal);
         }
 
         [Fact]
