@@ -302,13 +302,13 @@ namespace DalreVan
             //1是入库2是出库
             List<string> stationareaList = tasktype == 1 ? InStationareaList : OutStationareaList;
 
-            // Stops at the first device whose fault code is not 0 and returns true. It returns
-            // false as soon as one listed device is missing from Storage.Devices, even if later
-            // devices have faults. Any tasktype other than 1 polls the out-side list.
+            // Stops at the first device whose fault code is not 0 and returns true. A listed
+            // device missing from Storage.Devices is skipped, so later devices are still read.
+            // Any tasktype other than 1 polls the out-side list.
             foreach (var deviceName in stationareaList)
             {
                 var device = Storage.Devices.FirstOrDefault(x => x.DeviceCode == deviceName);
-                if (device == null) { return false; };
+                if (device == null) { continue; };
                 SpeStackerCrane Commonstacker = (SpeStackerCrane)device;
                 DeviceProDTO xpentimer = GetRGVDeviceProDTO(Commonstacker, deviceName, "RGV_Faultcode", "ReadDeviceCommand");
                 // A null xpentimer, meaning no RGV_Faultcode entry, throws here instead of being

@@ -29,7 +29,7 @@ namespace DalreVan
         /// <summary>
         /// True from the moment a start request launches the outbound loop until a stop request or
         /// the loop's own exit clears it. While it is true, a repeated start request launches
-        /// nothing.
+        /// nothing. The flags and token sources change only under _monitorLock.
         /// </summary>
         private bool _isOutboundMonitoring;
         private bool _isInboundMonitoring;
@@ -37,6 +37,7 @@ namespace DalreVan
         private CancellationTokenSource _outboundCancellationTokenSource;
         private CancellationTokenSource _inboundCancellationTokenSource;
         private CancellationTokenSource _safetyDoorCancellationTokenSource;
+        private readonly object _monitorLock = new object();
 
         public RgvoperainformService(ITask_HtyRepository BaseDal, IAgvStationService agvStationService, IServiceProvider serviceProvider) : base(BaseDal)
         {
@@ -58,30 +59,33 @@ namespace DalreVan
             // reads a fresh snapshot straight from the devices before it returns.
             if (off == 1)
             {
-                // 启动设备监控
-                if (isOutboundMonitoring && !_isOutboundMonitoring)
+                lock (_monitorLock)
                 {
-                    // The flag is set before Task.Run, so a second start request arriving while
-                    // the loop is being scheduled does not launch a second loop.
-                    _isOutboundMonitoring = true;
-                    _outboundCancellationTokenSource = new CancellationTokenSource();
-                    _ = Task.Run(async () => await StartDeviceMonitoring(_outboundCancellationTokenSource.Token, "outbound"));
-                }
+                    // 启动设备监控
+                    if (isOutboundMonitoring && !_isOutboundMonitoring)
+                    {
+                        // The flag is set before Task.Run, so a second start request arriving while
+                        // the loop is being scheduled does not launch a second loop.
+                        _isOutboundMonitoring = true;
+                        _outboundCancellationTokenSource = new CancellationTokenSource();
+                        _ = Task.Run(async () => await StartDeviceMonitoring(_outboundCancellationTokenSource.Token, "outbound"));
+                    }
                 
-                if (isInboundMonitoring && !_isInboundMonitoring)
-                {
-                    _isInboundMonitoring = true;
-                    _inboundCancellationTokenSource = new CancellationTokenSource();
-                    _ = Task.Run(async () => await StartDeviceMonitoring(_inboundCancellationTokenSource.Token, "inbound"));
+                    if (isInboundMonitoring && !_isInboundMonitoring)
+                    {
+                        _isInboundMonitoring = true;
+                        _inboundCancellationTokenSource = new CancellationTokenSource();
+                        _ = Task.Run(async () => await StartDeviceMonitoring(_inboundCancellationTokenSource.Token, "inbound"));
+                    }
+
+                    if (isSafetyDoorMonitoring && !_isSafetyDoorMonitoring)
+                    {
+                        _isSafetyDoorMonitoring = true;
+                        _safetyDoorCancellationTokenSource = new CancellationTokenSource();
+                        _ = Task.Run(async () => await StartDeviceMonitoring(_safetyDoorCancellationTokenSource.Token, "safetydoor"));
+                    }
                 }
 
-                if (isSafetyDoorMonitoring && !_isSafetyDoorMonitoring)
-                {
-                    _isSafetyDoorMonitoring = true;
-                    _safetyDoorCancellationTokenSource = new CancellationTokenSource();
-                    _ = Task.Run(async () => await StartDeviceMonitoring(_safetyDoorCancellationTokenSource.Token, "safetydoor"));
-                }
-                
                 // This snapshot is read on the request thread, separately from the first push made
                 // by the background loop.
                 var deviceData = GetImmediateDeviceData(monitorType);
@@ -90,27 +94,30 @@ namespace DalreVan
             }
             else if (off == 0)
             {
-                // 停止设备监控
-                if (isOutboundMonitoring && _isOutboundMonitoring)
+                lock (_monitorLock)
                 {
-                    // The flag drops here at once, even though the loop only notices the
-                    // cancellation at its next check or during its delay.
-                    _isOutboundMonitoring = false;
-                    _outboundCancellationTokenSource?.Cancel();
-                }
+                    // 停止设备监控
+                    if (isOutboundMonitoring && _isOutboundMonitoring)
+                    {
+                        // The flag drops here at once, even though the loop only notices the
+                        // cancellation at its next check or during its delay.
+                        _isOutboundMonitoring = false;
+                        _outboundCancellationTokenSource?.Cancel();
+                    }
                 
-                if (isInboundMonitoring && _isInboundMonitoring)
-                {
-                    _isInboundMonitoring = false;
-                    _inboundCancellationTokenSource?.Cancel();
+                    if (isInboundMonitoring && _isInboundMonitoring)
+                    {
+                        _isInboundMonitoring = false;
+                        _inboundCancellationTokenSource?.Cancel();
+                    }
+
+                    if (isSafetyDoorMonitoring && _isSafetyDoorMonitoring)
+                    {
+                        _isSafetyDoorMonitoring = false;
+                        _safetyDoorCancellationTokenSource?.Cancel();
+                    }
                 }
 
-                if (isSafetyDoorMonitoring && _isSafetyDoorMonitoring)
-                {
-                    _isSafetyDoorMonitoring = false;
-                    _safetyDoorCancellationTokenSource?.Cancel();
-                }
-                
                 // After a stop, the status text already reads as stopped, because the flags were
                 // cleared above.
                 var deviceData = GetImmediateDeviceData(monitorType);
@@ -165,17 +172,21 @@ namespace DalreVan
             }
             
             // 监控端停止时，更新对应的监控标志位
-            switch (monitorType)
+            // A flag that a newer loop took over, after a stop and a new start, is left to it.
+            lock (_monitorLock)
             {
-                case "outbound":
-                    _isOutboundMonitoring = false;
-                    break;
-                case "inbound":
-                    _isInboundMonitoring = false;
-                    break;
-                case "safetydoor":
-                    _isSafetyDoorMonitoring = false;
-                    break;
+                switch (monitorType)
+                {
+                    case "outbound":
+                        if (_outboundCancellationTokenSource.Token == cancellationToken) _isOutboundMonitoring = false;
+                        break;
+                    case "inbound":
+                        if (_inboundCancellationTokenSource.Token == cancellationToken) _isInboundMonitoring = false;
+                        break;
+                    case "safetydoor":
+                        if (_safetyDoorCancellationTokenSource.Token == cancellationToken) _isSafetyDoorMonitoring = false;
+                        break;
+                }
             }
         }
 

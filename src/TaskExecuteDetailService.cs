@@ -46,8 +46,8 @@ namespace DalreVan
             // A row recorded while the task is suspended is not normal, so recovery skips it.
             flag = taskState != (int)TaskInStatusEnum.InPending && taskState != (int)TaskOutStatusEnum.OutPending;
             int taskType= task.RGVTaskType;
-            // The state label always comes from the inbound status enum, whatever direction the
-            // task has.
+            // The state label comes from whichever status enum, outbound or inbound, defines the
+            // state.
             string taskstateRemark = GetEnumDescription(taskState);
             string taskRemark= GetEnumDescription2(taskType);
             Dt_TaskExecuteDetail taskExecuteDetail = new Dt_TaskExecuteDetail
@@ -121,7 +121,7 @@ namespace DalreVan
             }
             catch (Exception)
             {
-
+                throw;
             }
         }
 
@@ -157,6 +157,7 @@ namespace DalreVan
                 {
                     //查询历史记录
                     dt_Task_Hty= _task_Hty.QueryData().Where(x => x.TaskNum == taskNum).FirstOrDefault();
+                    if (dt_Task_Hty == null) { return responseContent.Error("任务不存在"); }
                     //出入库类型
                     taskType = dt_Task_Hty.TaskType;
                     //当前状态
@@ -219,7 +220,7 @@ namespace DalreVan
                     else if (int.TryParse(Enum.Parse<TaskRelocationTypeEnum>(taskType.ToString()).ToString(), out int tI))
                     {
                         // A type that is a member of none of the three type enums ends up here.
-                        // The exception is caught below, so the caller gets the empty response.
+                        // The exception is caught below and its message returned as the error.
                         throw new Exception($"任务类型错误,未找到该任务类型,任务号:【{taskNum}】,任务类型:【{taskType}】");
                     }
                     // lastIndex is the 1-based position of the current state in the sequence. For
@@ -236,10 +237,10 @@ namespace DalreVan
                 // for an archived task.
                 responseContent = WebResponseContent.Instance.OK(null, new { lastIndex, detailList = lists,currentAddress, nextAddress, RGVTaskType });
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Any exception returns a response with no data instead of passing the error on.
-                return responseContent;
+                // Any exception returns an error response with the exception's message.
+                return responseContent.Error(ex.Message);
             }
             return responseContent;
         }
@@ -268,7 +269,7 @@ namespace DalreVan
                 {
                     //查询历史记录
                     dt_Task_Hty = _task_Hty.QueryData().Where(x => x.TaskNum == taskNum).FirstOrDefault();
-                    TaskNum = dt_Task_Hty.TaskNum;
+                    TaskNum = dt_Task_Hty?.TaskNum ?? 0;
                 }
                 else
                 {
@@ -289,9 +290,9 @@ namespace DalreVan
                     responseContent = WebResponseContent.Instance.Error($"未找到该任务信息,任务号:【{taskNum}】");
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                return responseContent.Error(ex.Message);
             }
                    
             return responseContent;
@@ -306,7 +307,7 @@ namespace DalreVan
         /// <returns></returns>
         public string GetEnumDescription(int enumValue)
         {
-            Type enumType = typeof(TaskInStatusEnum);
+            Type enumType = Enum.IsDefined(typeof(TaskOutStatusEnum), enumValue) ? typeof(TaskOutStatusEnum) : typeof(TaskInStatusEnum);
             // Only real enum members are checked. The FieldType test skips the hidden value__
             // field that every enum type has.
             FieldInfo fieldInfo = enumType.GetFields()

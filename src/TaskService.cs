@@ -295,10 +295,10 @@ namespace DalreVan
         /// <returns></returns>
         public Dt_Task ObtainMuChetaskbool(AGVStation ZicheinnerSide)
         {
-            // Any waiting outbound vehicle task matches; the station argument is not part of the
-            // filter.
+            // Any outbound mother car task, waiting (100) or under way (110), matches; the
+            // station argument is not part of the filter.
             Dt_Task Task = BaseDal.QueryFirst(x => x.RGVTaskType == 3 
-            && (x.TaskState == 100 || x.TaskType == 110), TaskOrderBy);
+            && (x.TaskState == 100 || x.TaskState == 110), TaskOrderBy);
             return Task;
         }
         /// <summary>
@@ -456,9 +456,9 @@ namespace DalreVan
         {
 
             // The && binds tighter than ||. This matches state 100 on its own, or state 110
-            // together with RGV type 115.
+            // together with RGV type 3, the mother car task that an outbound task holds there.
             Dt_Task Task = BaseDal.QueryFirst(x => x.Roadway == DeviceCode && (x.TaskState == 100
-                || x.TaskState == 110 && x.RGVTaskType == 115
+                || x.TaskState == 110 && x.RGVTaskType == 3
                 ), TaskOrderBy);
             return Task;
         }
@@ -882,7 +882,11 @@ namespace DalreVan
                         {
                             BaseDal.Db.Deleteable<object>().AS(type.Name).Where(mainKey + " in (@id)", new { id = maintKeys.ToArray() }).ExecuteCommandHasChange();
                         }
-                        BaseDal.DeleteDataByIds(keys);
+                        if (!BaseDal.DeleteDataByIds(keys))
+                        {
+                            ((SqlSugarClient)BaseDal.Db).RollbackTran();
+                            return WebResponseContent.Instance.Error();
+                        }
                         ((SqlSugarClient)BaseDal.Db).CommitTran();
                         return WebResponseContent.Instance.OK();
                     }
@@ -952,13 +956,16 @@ namespace DalreVan
                 if (task.TaskState == 290 || task.TaskState == 190 || task.TaskState == 302)
                 {
                     // When the destination is "1001"/"1002", the task is archived and deleted
-                    // right after reporting, so it leaves the live table in this call. Other
-                    // inbound and outbound end states stay in the table.
+                    // right after reporting, so it leaves the live table in this call; a failed
+                    // archive keeps it there. Other inbound and outbound end states stay in the
+                    // table.
                     if (task.NextAddress == "1001" || task.NextAddress == "1002")
                     {
                         TaskResultIn(task.LJTaskNum.ToString(), task.NextAddress, 3, "");
-                        AutomaticTaskCompleted(task);
-                        BaseDal.DeleteData(task);
+                        if (AutomaticTaskCompleted(task).Status)
+                        {
+                            BaseDal.DeleteData(task);
+                        }
                     }
                     else if (task.TaskType == 200 && task.NextAddress != "1001" && task.NextAddress != "1002")
                     {
@@ -1371,9 +1378,15 @@ namespace DalreVan
                             }
                             dt_task.TaskState = 295;
                             // The history row is written with state 295 before the live row is
-                            // deleted. There is no transaction, so a failed delete leaves the task
-                            // in both tables.
-                            AutomaticTaskCompleted(dt_task);
+                            // deleted. A failed history insert keeps the live task and is reported.
+                            // There is no transaction, so a failed delete leaves the task in both
+                            // tables.
+                            if (!AutomaticTaskCompleted(dt_task).Status)
+                            {
+                                expoReverse.code = 1;
+                                expoReverse.msg = $"明和WCS任务完成失败";
+                                return expoReverse;
+                            }
                             BaseDal.DeleteData(dt_task);
                             expoReverse.code = 0;
                         }

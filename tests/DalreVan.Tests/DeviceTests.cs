@@ -1,6 +1,7 @@
 using System.Text.Json;
 using System.Threading.Channels;
 using DORDEBEXWCS_Model.Models;
+using DORDEBEXWCS_QuartzJob;
 using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.SignalR.Client;
 using Xunit;
@@ -87,6 +88,16 @@ namespace DalreVan.Tests
 
                 Assert.True((await _service.Post("/api/RgvOperation/AQMReadAlarminform?tasktype=2")).GetBoolean());
                 Assert.False((await _service.Post("/api/RgvOperation/AQMReadAlarminform?tasktype=1")).GetBoolean());
+                IDevice unloaded = Storage.Devices.Single(x => x.DeviceCode == "RGV111");
+                Storage.Devices.Remove(unloaded);
+                try
+                {
+                    Assert.True((await _service.Post("/api/RgvOperation/AQMReadAlarminform?tasktype=2")).GetBoolean());
+                }
+                finally
+                {
+                    Storage.Devices.Add(unloaded);
+                }
                 foreach (var (rgv, text) in new[] { ("RGV118", "正转雷达报警"), ("RGV111", "前进限位报警"), ("RGV110", "前进限位报警"), ("RGV112", "未知报警代码"), ("RGV101", "") })
                 {
                     Assert.Equal(text, (await Command("ReadAlarminformation", rgv)).GetProperty("data").GetString());

@@ -248,5 +248,15 @@ namespace DalreVan.Tests
             Assert.Null(queue.QueryStackerCraneTask(lane, station));
             Assert.Null(queue.QueryStackerCraneTask(lane, new AGVStation { Station_Area = 2 }));
         }
+
+        [Fact]
+        public void The_mother_car_queries_find_an_outbound_task_under_way_at_110()
+        {
+            var queue = _service.Resolve<ITaskService>();
+            Dt_Task underWay = _service.Insert(new Dt_Task { Roadway = "RGVQ3", RGVTaskType = 3, TaskState = 110, Grade = -1 });
+            Assert.Equal(underWay.TaskNum, queue.ObtainMuChetaskbool(null)?.TaskNum);
+            Assert.Equal(underWay.TaskNum, queue.OutMothermaTask("RGVQ3")?.TaskNum);
+            _service.Resolve<ITaskRepository>().DeleteData(_service.Live(underWay.TaskNum));
+        }
     }
 }
