@@ -667,7 +667,6 @@ namespace DalreVan
                 // order of this list. Codes missing from storage are simply left out.
                 var JYRGVList = Storage.Devices
                     .Where(x => Devices.Contains(x.DeviceCode))
-                    .Cast<IDevice>()
                     .ToList();
                                  
                 if (JYRGVList == null || !JYRGVList.Any())

@@ -877,17 +877,17 @@ namespace DalreVan
                             maintKeys.Add(keys[i]);
                         }
 
-                        ((SqlSugarClient)BaseDal.Db).BeginTran();
+                        BaseDal.Db.BeginTran();
                         if (maintKeys.Count > 0)
                         {
                             BaseDal.Db.Deleteable<object>().AS(type.Name).Where(mainKey + " in (@id)", new { id = maintKeys.ToArray() }).ExecuteCommandHasChange();
                         }
                         if (!BaseDal.DeleteDataByIds(keys))
                         {
-                            ((SqlSugarClient)BaseDal.Db).RollbackTran();
+                            BaseDal.Db.RollbackTran();
                             return WebResponseContent.Instance.Error();
                         }
-                        ((SqlSugarClient)BaseDal.Db).CommitTran();
+                        BaseDal.Db.CommitTran();
                         return WebResponseContent.Instance.OK();
                     }
                     else
@@ -898,7 +898,7 @@ namespace DalreVan
             }
             catch (Exception e)
             {
-                ((SqlSugarClient)BaseDal.Db).RollbackTran();
+                BaseDal.Db.RollbackTran();
                 return WebResponseContent.Instance.Error(e.Message);
             }
         }
@@ -1472,7 +1472,7 @@ namespace DalreVan
             {
                 // Only inbound tasks are loaded, so outbound task numbers always come back as not
                 // found.
-                List<Dt_Task> tasks = BaseDal.QueryData(x => x.TaskType == 200).ToList();
+                List<Dt_Task> tasks = BaseDal.QueryData(x => x.TaskType == 200);
                 foreach (var item in taskcanceled.data)
                 {
                     if (taskcanceled == null)
@@ -1682,7 +1682,7 @@ namespace DalreVan
         public WebResponseContent CompletedManually(int id, int CompletionType)
         {
 
-            var _db = BaseDal.Db as SqlSugarClient;
+            var _db = BaseDal.Db;
 
             try
             {
@@ -1781,7 +1781,7 @@ namespace DalreVan
             // This handles a manual cancel and follows the same transaction shape as
             // CompletedManually. It writes history, reports upstream, deletes the live task, and
             // commits only if the delete succeeded.
-            var _db = BaseDal.Db as SqlSugarClient;
+            var _db = BaseDal.Db;
             try
             {
                 _db.Ado.BeginTran();//开启事务来处理
