@@ -25,7 +25,6 @@ namespace DalreVan
     {
         private readonly IAgvStationService _gvStationService;
         private readonly IServiceProvider _serviceProvider;
-        private static bool _isMonitoring;
         /// <summary>
         /// True from the moment a start request launches the outbound loop until a stop request or
         /// the loop's own exit clears it. While it is true, a repeated start request launches
@@ -619,16 +618,14 @@ namespace DalreVan
                 // -25536.
                 RgvOperationService.RgvSetLine(JYRGV, dto.DeviceProAddress,(short)intValue);
 
-                var supportCylinder = content.OK("设备操作成功", null);
-                return supportCylinder;
+                return content.OK("设备操作成功", null);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // Any failure, including a parameter name with no match, becomes this generic
                 // error without the exception text. Writes that already succeeded in the same call
                 // stay in place.
-                var supportCylinder = content.Error($"设备操作失败");
-                return supportCylinder;
+                return content.Error($"设备操作失败");
             }
 
         }
@@ -731,7 +728,7 @@ namespace DalreVan
 
                 return content.OK("设备操作成功", null);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return content.Error($"设备操作失败");
 

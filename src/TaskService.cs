@@ -269,10 +269,9 @@ namespace DalreVan
 
             // This returns an outbound vehicle-leg task (type 1) at the given handover address in
             // any of the states 115 to 130.
-            Dt_Task dt_Task = BaseDal.QueryFirst(x => x.RGVTaskType == 1 && (x.TaskState == 115 || x.TaskState == 120
+            return BaseDal.QueryFirst(x => x.RGVTaskType == 1 && (x.TaskState == 115 || x.TaskState == 120
                 || x.TaskState == 125 
                 || x.TaskState == 130) && x.CurrentAddress == curraderr, TaskOrderBy);
-            return dt_Task;
         }
 
         /// <summary>
@@ -282,9 +281,8 @@ namespace DalreVan
         /// <returns></returns>
         public Dt_Task ObtainMuChetask(string Nextaderr)
         {
-            Dt_Task Task = BaseDal.QueryFirst(x => x.RGVTaskType == 3
+            return BaseDal.QueryFirst(x => x.RGVTaskType == 3
             && x.TaskState == 100 && x.NextAddress == Nextaderr, TaskOrderBy);
-            return Task;
         }
 
 
@@ -297,9 +295,8 @@ namespace DalreVan
         {
             // Any outbound mother car task, waiting (100) or under way (110), matches; the
             // station argument is not part of the filter.
-            Dt_Task Task = BaseDal.QueryFirst(x => x.RGVTaskType == 3 
+            return BaseDal.QueryFirst(x => x.RGVTaskType == 3 
             && (x.TaskState == 100 || x.TaskState == 110), TaskOrderBy);
-            return Task;
         }
         /// <summary>
         /// 获取该巷道是否有任务，包括出，入库
@@ -309,12 +306,7 @@ namespace DalreVan
         public Dt_Task GetChariotTaskBool(string ChildPosiDeviceCode)
         {
 
-            Dt_Task Task = BaseDal.QueryFirst(x => x.Roadway == ChildPosiDeviceCode, TaskOrderBy);//巷道内有任务
-            if (Task != null)
-            {
-                return Task;
-            }
-            return null;
+            return BaseDal.QueryFirst(x => x.Roadway == ChildPosiDeviceCode, TaskOrderBy);//巷道内有任务
 
         }
         /// <summary>
@@ -325,12 +317,7 @@ namespace DalreVan
         public Dt_Task GetHCJTaskBool(string ChildPosiDeviceCode,int HCJaddres)
         {
 
-            Dt_Task Task = BaseDal.QueryFirst(x => x.Roadway == ChildPosiDeviceCode&& x.CurrentAddress==HCJaddres.ToString(), TaskOrderBy);//巷道内有任务
-            if (Task != null)
-            {
-                return Task;
-            }
-            return null;
+            return BaseDal.QueryFirst(x => x.Roadway == ChildPosiDeviceCode&& x.CurrentAddress==HCJaddres.ToString(), TaskOrderBy);//巷道内有任务
 
         }
 
@@ -375,8 +362,7 @@ namespace DalreVan
         public Dt_Task GetFinhuoTask(string DeviceCode)
         {
 
-            Dt_Task Task = BaseDal.QueryFirst(x => x.Roadway == DeviceCode && x.TaskState == 125 && x.RGVTaskType == 2, TaskOrderBy);
-            return Task;
+            return BaseDal.QueryFirst(x => x.Roadway == DeviceCode && x.TaskState == 125 && x.RGVTaskType == 2, TaskOrderBy);
 
         }
         /// <summary>
@@ -387,69 +373,61 @@ namespace DalreVan
         public Dt_Task ChacheGetFinhuoTask(string DeviceCode)
         {
 
-            Dt_Task Task = BaseDal.QueryFirst(x => x.Roadway == DeviceCode && x.TaskState == 140, TaskOrderBy);
-            return Task;
+            return BaseDal.QueryFirst(x => x.Roadway == DeviceCode && x.TaskState == 140, TaskOrderBy);
 
         }
 
         public Dt_Task GetOutkouFinhuoTask(string DeviceCode, string curraderr)
         {
 
-            Dt_Task Task = BaseDal.QueryFirst(x => x.Roadway == DeviceCode 
+            return BaseDal.QueryFirst(x => x.Roadway == DeviceCode 
             && x.TaskState == 145 
             && x.RGVTaskType == 2 && x.NextAddress != "", TaskOrderBy);
-            return Task;
         }
 
 
         public Dt_Task GetOutchachekouFinhuoTask(string DeviceCode, string curraderr)
         {
 
-            Dt_Task Task = BaseDal.QueryFirst(x => x.Roadway == DeviceCode && x.TaskState == 135 && x.RGVTaskType == 1 && x.CurrentAddress == curraderr, TaskOrderBy);
-            return Task;
+            return BaseDal.QueryFirst(x => x.Roadway == DeviceCode && x.TaskState == 135 && x.RGVTaskType == 1 && x.CurrentAddress == curraderr, TaskOrderBy);
 
         }
         public Dt_Task PickupWarehouse(string DeviceCode)
         {
 
-            Dt_Task Task = BaseDal.QueryFirst(x => x.Roadway == DeviceCode && x.TaskState == 200 && x.RGVTaskType == 1, TaskOrderBy);
-            return Task;
+            return BaseDal.QueryFirst(x => x.Roadway == DeviceCode && x.TaskState == 200 && x.RGVTaskType == 1, TaskOrderBy);
 
         }
 
         public Dt_Task GetInkouFinhuoTask(string DeviceCode)
         {
 
-            Dt_Task Task = BaseDal.QueryFirst(x => x.Roadway == DeviceCode 
+            return BaseDal.QueryFirst(x => x.Roadway == DeviceCode 
             && x.NextAddress != "" && (x.TaskState == 215 || x.TaskState == 300) 
             && x.RGVTaskType == 2, TaskOrderBy);
-            return Task;
         }
 
         public Dt_Task MothermachinemovementTask(string DeviceCode)
         {
 
-          Dt_Task Task = BaseDal.QueryFirst(x => x.Roadway == DeviceCode && x.TaskState == 245 && x.RGVTaskType == 3, TaskOrderBy);
-            return Task;
+            return BaseDal.QueryFirst(x => x.Roadway == DeviceCode && x.TaskState == 245 && x.RGVTaskType == 3, TaskOrderBy);
         }
         public Dt_Task MothermachinemovementTask2(string DeviceCode)
         {
 
-            Dt_Task Task = BaseDal.QueryFirst(x => x.Roadway == DeviceCode && (x.TaskState == 245
+            return BaseDal.QueryFirst(x => x.Roadway == DeviceCode && (x.TaskState == 245
             || x.TaskState == 260 || x.TaskState == 290
             || x.TaskState == 293 || x.TaskState == 295), TaskOrderBy);
-            return Task;
         }
         public Dt_Task MothermacTask(string DeviceCode)
         {
 
-            Dt_Task Task = BaseDal.QueryFirst(x => x.Roadway == DeviceCode && 
+            return BaseDal.QueryFirst(x => x.Roadway == DeviceCode && 
             (x.TaskState == 245 
             || x.TaskState == 260 
             || x.TaskState == 290 
             || x.TaskState == 293 
             || x.TaskState == 295), TaskOrderBy);
-            return Task;
         }
 
         public Dt_Task OutMothermaTask(string DeviceCode)
@@ -457,39 +435,34 @@ namespace DalreVan
 
             // The && binds tighter than ||. This matches state 100 on its own, or state 110
             // together with RGV type 3, the mother car task that an outbound task holds there.
-            Dt_Task Task = BaseDal.QueryFirst(x => x.Roadway == DeviceCode && (x.TaskState == 100
+            return BaseDal.QueryFirst(x => x.Roadway == DeviceCode && (x.TaskState == 100
                 || x.TaskState == 110 && x.RGVTaskType == 3
                 ), TaskOrderBy);
-            return Task;
         }
         //获取母车放置子车任务
         public Dt_Task ViceChariotPlacingTask(string DeviceCode)
         {
 
-            Dt_Task Task = BaseDal.QueryFirst(x => x.Roadway == DeviceCode && x.TaskState == 235 && x.RGVTaskType == 2, TaskOrderBy);
-            return Task;
+            return BaseDal.QueryFirst(x => x.Roadway == DeviceCode && x.TaskState == 235 && x.RGVTaskType == 2, TaskOrderBy);
         }
         //获取母车拿取子车任务
         public Dt_Task ViceChariotPickupTask(string DeviceCode)
         {
 
-            Dt_Task Task = BaseDal.QueryFirst(x => x.Roadway == DeviceCode && x.TaskState == 225 && x.RGVTaskType == 1, TaskOrderBy);
-            return Task;
+            return BaseDal.QueryFirst(x => x.Roadway == DeviceCode && x.TaskState == 225 && x.RGVTaskType == 1, TaskOrderBy);
         }
         //获取副车路线任务
         public Dt_Task OutPickupZiche(string DeviceCode)
         {
 
-            Dt_Task Task = BaseDal.QueryFirst(x => x.Roadway == DeviceCode &&
+            return BaseDal.QueryFirst(x => x.Roadway == DeviceCode &&
             (x.TaskState == 115 || x.TaskState == 120) && x.RGVTaskType == 1, TaskOrderBy);
-            return Task;
         }
         //接收子车放置子车任务
         public Dt_Task ViceChariotPickupTask2(string DeviceCode)
         {
 
-            Dt_Task Task = BaseDal.QueryFirst(x => x.Roadway == DeviceCode && (x.TaskState == 225 || x.TaskState == 230 || x.TaskState == 235 || x.TaskState == 240 || x.TaskState == 245), TaskOrderBy);
-            return Task;
+            return BaseDal.QueryFirst(x => x.Roadway == DeviceCode && (x.TaskState == 225 || x.TaskState == 230 || x.TaskState == 235 || x.TaskState == 240 || x.TaskState == 245), TaskOrderBy);
         }
 
         /// <summary>
@@ -635,8 +608,7 @@ namespace DalreVan
                     // This returns the next enum value of the inbound status enum that is not a
                     // completion state. A result of 0 or less means there is none, and the check
                     // below rejects it before saving.
-                    int nextTaskStatus = TaskEnumHelper.GetNextNotCompletedStatus<TaskInStatusEnum>(task.TaskState);
-                    task.TaskState = nextTaskStatus;
+                    task.TaskState = TaskEnumHelper.GetNextNotCompletedStatus<TaskInStatusEnum>(task.TaskState);
                 }
                 else if (task.TaskType == 100)
                 {
@@ -646,13 +618,11 @@ namespace DalreVan
                     {
                         return webResponseContent = WebResponseContent.Instance.Error($"该任务状态不可跳转到下一步,任务号:【{task.TaskNum}】,任务状态:【{task.TaskState}】");
                     }
-                    int nextTaskStatus = TaskEnumHelper.GetNextNotCompletedStatus<TaskOutStatusEnum>(task.TaskState);
-                    task.TaskState = nextTaskStatus;
+                    task.TaskState = TaskEnumHelper.GetNextNotCompletedStatus<TaskOutStatusEnum>(task.TaskState);
                 }
                 else if (task.TaskType == 200 && task.TaskState == 300)
                 {
-                    int nextTaskStatus = 301;
-                    task.TaskState = nextTaskStatus;
+                    task.TaskState = 301;
                 }
                 else
                 {
@@ -669,7 +639,6 @@ namespace DalreVan
                 BaseDal.UpdateData(task);
                 var oldTaskStatusStr = _taskExecuteDetailService.GetEnumDescription(oldTaskStatus);
                 var newTaskStatusStr = _taskExecuteDetailService.GetEnumDescription(task.TaskState);
-                var RGV = _taskExecuteDetailService.GetEnumDescription2(task.RGVTaskType);
                 // A logged-in user id above zero marks the change as manual in the detail log.
                 // Otherwise it is logged as automatic.
                 _taskExecuteDetailService.AddTaskExecuteDetail(task.TaskId, App.User.UserId > 0 ? $"人工手动将任务状态从【{oldTaskStatusStr}】跳转到【{newTaskStatusStr}】" : $"系统自动流程，任务状态从【{oldTaskStatusStr}】转到【{newTaskStatusStr}】");
@@ -828,7 +797,6 @@ namespace DalreVan
                 BaseDal.UpdateData(task);
                 var oldTaskStatusStr = _taskExecuteDetailService.GetEnumDescription(oldStatus);
                 var newTaskStatusStr = _taskExecuteDetailService.GetEnumDescription(task.TaskState);
-                _taskExecuteDetailService.GetEnumDescription2(task.RGVTaskType);
                 _taskExecuteDetailService.AddTaskExecuteDetail(task.TaskId, $"人工手动将任务状态从【{oldTaskStatusStr}】回归到【{newTaskStatusStr}】");
                 webResponseContent = WebResponseContent.Instance.OK();
             }
@@ -948,7 +916,6 @@ namespace DalreVan
                 BaseDal.UpdateData(task);
                 var oldTaskStatusStr = _taskExecuteDetailService.GetEnumDescription(oldTaskStatus);
                 var newTaskStatusStr = _taskExecuteDetailService.GetEnumDescription(task.TaskState);
-                _taskExecuteDetailService.GetEnumDescription2(task.RGVTaskType);
                 _taskExecuteDetailService.AddTaskExecuteDetail(task.TaskId, App.User.UserId > 0 ? $"人工手动将任务状态从【{oldTaskStatusStr}】跳转到【{newTaskStatusStr}】" : $"系统自动流程，任务状态从【{oldTaskStatusStr}】转到【{newTaskStatusStr}】");
 
                 // States 290, 190 and 302 are the end states that the transitions above can
@@ -1752,8 +1719,7 @@ namespace DalreVan
                 // The history row is written before the live task is deleted, inside one
                 // transaction. A failed delete rolls back the history row too, so the task never
                 // exists in both tables or in neither.
-                var RequestData = BaseDal.DeleteData(Task);
-                if (!RequestData)
+                if (!BaseDal.DeleteData(Task))
                 {
                     _db.Ado.RollbackTran();
                     return WebResponseContent.Instance.Error("删除任务失败所有操作回滚！");
@@ -1836,8 +1802,7 @@ namespace DalreVan
                     TaskResultOut(Task.LJTaskNum.ToString(), Task.NextAddress, 3, "任务取消");//出库任务带目标地址回复
                 }
 
-                var RequestData = BaseDal.DeleteData(Task);
-                if (!RequestData)
+                if (!BaseDal.DeleteData(Task))
                 {
                     _db.Ado.RollbackTran();
                     return WebResponseContent.Instance.Error("删除任务失败所有操作回滚！");
