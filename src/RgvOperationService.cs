@@ -254,7 +254,7 @@ namespace DalreVan
                 // Releasing moves the task back to Create with RGV task type 2 and sends it on to
                 // address "1021".
                 task.TaskState = (int)TaskStatusEnum.Create;
-                task.RGVTaskType = 2;
+                task.RGVTaskType = (int)RGVTaskTypeEnum.TransferTask;
                 task.NextAddress = "1021";
                 _taskRepository.UpdateData(task);
                 return content.OK();
@@ -277,7 +277,7 @@ namespace DalreVan
 
                 // Rejecting marks the task Abnormality without changing NextAddress.
                 task.TaskState = (int)TaskStatusEnum.Abnormality;
-                task.RGVTaskType = 2;
+                task.RGVTaskType = (int)RGVTaskTypeEnum.TransferTask;
                 _taskRepository.UpdateData(task);
                 return content.OK();
             }

@@ -94,7 +94,7 @@ namespace DalreVan
                     //判断是不是异常任务 是True 否false
                     if (!int.TryParse(Enum.Parse<TaskOutStatusEnum>(taskState.ToString()).ToString(), out int type))
                     {
-                        if (taskState > 190)
+                        if (taskState > (int)TaskOutStatusEnum.OutFinish)
                         {
                             flag = false;
                         }
@@ -177,7 +177,7 @@ namespace DalreVan
                     {
                         // Only states up to 190 form the expected outbound sequence. The same
                         // limit marks a step as not normal in the batch method.
-                        stateList = Enum.GetValues(typeof(TaskOutStatusEnum)).Cast<int>().Where(x => x <= 190).ToList();
+                        stateList = Enum.GetValues(typeof(TaskOutStatusEnum)).Cast<int>().Where(x => x <= (int)TaskOutStatusEnum.OutFinish).ToList();
                         foreach (var item in stateList)
                         {
                             //查询描述信息 分开查因为枚举不是连续的数字
@@ -198,7 +198,7 @@ namespace DalreVan
                     else if (!int.TryParse(Enum.Parse<TaskInboundTypeEnum>(taskType.ToString()).ToString(), out int tipe))
                     {
                         // The expected inbound sequence is made of the states up to 297.
-                        stateList = Enum.GetValues(typeof(TaskInStatusEnum)).Cast<int>().Where(x => x <= 297).ToList();
+                        stateList = Enum.GetValues(typeof(TaskInStatusEnum)).Cast<int>().Where(x => x <= (int)TaskInStatusEnum.InPending).ToList();
                         foreach (var item in stateList)
                         {
                             //查询描述信息 分开查因为枚举不是连续的数字

@@ -142,10 +142,10 @@ namespace DalreVan
                         Task.TaskNum = BaseDal.GetTaskNo().Result;
                         Task.PalletCode = item.containerNo;
                         Task.Roadway = "RGV101";
-                        Task.TaskType = 200;
-                        Task.RGVTaskType = 1;
+                        Task.TaskType = (int)TaskInboundTypeEnum.Inbound;
+                        Task.RGVTaskType = (int)RGVTaskTypeEnum.ChildCarTask;
                         Task.RGVCurrentexecution = "";
-                        Task.TaskState = 200;
+                        Task.TaskState = (int)TaskInStatusEnum.InNew;
                         Task.SourceAddress = item.startAddress;
                         Task.TargetAddress = item.endAddress;
                         Task.CurrentAddress = item.startAddress;
@@ -178,10 +178,10 @@ namespace DalreVan
                         Task.TaskNum = BaseDal.GetTaskNo().Result;
                         Task.PalletCode = item.containerNo;
                         Task.Roadway = Roadway;
-                        Task.TaskType = 100;
-                        Task.RGVTaskType = 3;
+                        Task.TaskType = (int)TaskOutboundTypeEnum.Outbound;
+                        Task.RGVTaskType = (int)RGVTaskTypeEnum.MotherCarTask;
                         Task.RGVCurrentexecution = "";
-                        Task.TaskState = 100;
+                        Task.TaskState = (int)TaskOutStatusEnum.OutNew;
                         Task.SourceAddress = item.startAddress;
                         Task.TargetAddress = "";
                         // The station lookup result is used without a null check. An unmapped
@@ -238,14 +238,14 @@ namespace DalreVan
             {
                 // This picks the highest-priority waiting outbound task (type 3, state 100) for
                 // this lane. TaskOrderBy sorts ascending by Grade, so a lower Grade runs first.
-                Dt_Task taskZGC = BaseDal.QueryFirst(x => x.Roadway == GdMuChe.ChildPosiDeviceCode && x.RGVTaskType == 3 && x.TaskState == 100, TaskOrderBy);  
+                Dt_Task taskZGC = BaseDal.QueryFirst(x => x.Roadway == GdMuChe.ChildPosiDeviceCode && x.RGVTaskType == (int)RGVTaskTypeEnum.MotherCarTask && x.TaskState == (int)TaskOutStatusEnum.OutNew, TaskOrderBy);  
                 if (taskZGC != null)
                 {
                     // The task is held back if a higher-priority task also has to pass this mother
                     // vehicle. That covers a type-3 task heading to it, or a type-1 task at state
                     // 115 at the unstacking station. Either one would need the same vehicle first.
-                    Dt_Task dt_Task3 = BaseDal.QueryFirst(x => x.RGVTaskType == 3 && x.TaskState == 100 && x.NextAddress == GdZiche.MotherCarDeviceCode.ToString() && x.Grade < taskZGC.Grade, TaskOrderBy);//工位母车到子车的流程会经过母车多一次，判断是否有工位母到站点子车任务
-                    Dt_Task dt_Task2 = BaseDal.QueryFirst(x => x.RGVTaskType == 1 && x.TaskState == 115 && x.CurrentAddress == GdZiche.HCJStorageaddress.ToString() && x.Grade < taskZGC.Grade, TaskOrderBy);//子车到货拆机构下的流程会经过母车多一次，判断货拆机构下的任务
+                    Dt_Task dt_Task3 = BaseDal.QueryFirst(x => x.RGVTaskType == (int)RGVTaskTypeEnum.MotherCarTask && x.TaskState == (int)TaskOutStatusEnum.OutNew && x.NextAddress == GdZiche.MotherCarDeviceCode.ToString() && x.Grade < taskZGC.Grade, TaskOrderBy);//工位母车到子车的流程会经过母车多一次，判断是否有工位母到站点子车任务
+                    Dt_Task dt_Task2 = BaseDal.QueryFirst(x => x.RGVTaskType == (int)RGVTaskTypeEnum.ChildCarTask && x.TaskState == (int)TaskOutStatusEnum.ChildCarWaiting && x.CurrentAddress == GdZiche.HCJStorageaddress.ToString() && x.Grade < taskZGC.Grade, TaskOrderBy);//子车到货拆机构下的流程会经过母车多一次，判断货拆机构下的任务
                     if (dt_Task3 == null && dt_Task2 == null)
                     {
                         return taskZGC;
@@ -269,9 +269,9 @@ namespace DalreVan
 
             // This returns an outbound vehicle-leg task (type 1) at the given handover address in
             // any of the states 115 to 130.
-            return BaseDal.QueryFirst(x => x.RGVTaskType == 1 && (x.TaskState == 115 || x.TaskState == 120
-                || x.TaskState == 125 
-                || x.TaskState == 130) && x.CurrentAddress == curraderr, TaskOrderBy);
+            return BaseDal.QueryFirst(x => x.RGVTaskType == (int)RGVTaskTypeEnum.ChildCarTask && (x.TaskState == (int)TaskOutStatusEnum.ChildCarWaiting || x.TaskState == (int)TaskOutStatusEnum.ChildCarExecuting
+                || x.TaskState == (int)TaskOutStatusEnum.TransferWaiting 
+                || x.TaskState == (int)TaskOutStatusEnum.TransferExecuting) && x.CurrentAddress == curraderr, TaskOrderBy);
         }
 
         /// <summary>
@@ -281,8 +281,8 @@ namespace DalreVan
         /// <returns></returns>
         public Dt_Task ObtainMuChetask(string Nextaderr)
         {
-            return BaseDal.QueryFirst(x => x.RGVTaskType == 3
-            && x.TaskState == 100 && x.NextAddress == Nextaderr, TaskOrderBy);
+            return BaseDal.QueryFirst(x => x.RGVTaskType == (int)RGVTaskTypeEnum.MotherCarTask
+            && x.TaskState == (int)TaskOutStatusEnum.OutNew && x.NextAddress == Nextaderr, TaskOrderBy);
         }
 
 
@@ -295,8 +295,8 @@ namespace DalreVan
         {
             // Any outbound mother car task, waiting (100) or under way (110), matches; the
             // station argument is not part of the filter.
-            return BaseDal.QueryFirst(x => x.RGVTaskType == 3 
-            && (x.TaskState == 100 || x.TaskState == 110), TaskOrderBy);
+            return BaseDal.QueryFirst(x => x.RGVTaskType == (int)RGVTaskTypeEnum.MotherCarTask 
+            && (x.TaskState == (int)TaskOutStatusEnum.OutNew || x.TaskState == (int)TaskOutStatusEnum.MotherCarExecuting), TaskOrderBy);
         }
         /// <summary>
         /// 获取该巷道是否有任务，包括出，入库
@@ -332,19 +332,19 @@ namespace DalreVan
             // These checks run in order: the assist position first, then the mother-vehicle
             // position, then the unstacking station. The first task found is returned, and any hit
             // means the inner sub-vehicle at the handover must not move.
-            Dt_Task TaskHcj = BaseDal.QueryFirst(x => x.Roadway == aGVStation.ChildPosiDeviceCode && x.CurrentAddress == aGVStation.MotherCardeputy.ToString() && x.RGVTaskType == 1, TaskOrderBy);//副车在副车到母车的位置，那么接驳台内侧的子车禁止动  
+            Dt_Task TaskHcj = BaseDal.QueryFirst(x => x.Roadway == aGVStation.ChildPosiDeviceCode && x.CurrentAddress == aGVStation.MotherCardeputy.ToString() && x.RGVTaskType == (int)RGVTaskTypeEnum.ChildCarTask, TaskOrderBy);//副车在副车到母车的位置，那么接驳台内侧的子车禁止动  
             if (TaskHcj != null)
             {
                 return TaskHcj;
             }
 
-            Dt_Task TaskZc = BaseDal.QueryFirst(x => x.Roadway == aGVStation.ChildPosiDeviceCode && x.CurrentAddress == aGVStation.MotherCarDeviceCode.ToString() && x.RGVTaskType == 1, TaskOrderBy);//副车在副子车到母车的位置，那么接驳台内侧的子车禁止动
+            Dt_Task TaskZc = BaseDal.QueryFirst(x => x.Roadway == aGVStation.ChildPosiDeviceCode && x.CurrentAddress == aGVStation.MotherCarDeviceCode.ToString() && x.RGVTaskType == (int)RGVTaskTypeEnum.ChildCarTask, TaskOrderBy);//副车在副子车到母车的位置，那么接驳台内侧的子车禁止动
             if (TaskZc != null)
             {
                 return TaskZc;
             }
 
-            Dt_Task TaskHc = BaseDal.QueryFirst(x => x.Roadway == aGVStation.ChildPosiDeviceCode && x.CurrentAddress == aGVStation.HCJStorageaddress.ToString() && x.RGVTaskType == 1, TaskOrderBy);//副车在副子车到母车到货拆机构，那么接驳台内侧的子车禁止动
+            Dt_Task TaskHc = BaseDal.QueryFirst(x => x.Roadway == aGVStation.ChildPosiDeviceCode && x.CurrentAddress == aGVStation.HCJStorageaddress.ToString() && x.RGVTaskType == (int)RGVTaskTypeEnum.ChildCarTask, TaskOrderBy);//副车在副子车到母车到货拆机构，那么接驳台内侧的子车禁止动
             if (TaskHc != null)
             {
                 return TaskHc;
@@ -362,7 +362,7 @@ namespace DalreVan
         public Dt_Task GetFinhuoTask(string DeviceCode)
         {
 
-            return BaseDal.QueryFirst(x => x.Roadway == DeviceCode && x.TaskState == 125 && x.RGVTaskType == 2, TaskOrderBy);
+            return BaseDal.QueryFirst(x => x.Roadway == DeviceCode && x.TaskState == (int)TaskOutStatusEnum.TransferWaiting && x.RGVTaskType == (int)RGVTaskTypeEnum.TransferTask, TaskOrderBy);
 
         }
         /// <summary>
@@ -373,7 +373,7 @@ namespace DalreVan
         public Dt_Task ChacheGetFinhuoTask(string DeviceCode)
         {
 
-            return BaseDal.QueryFirst(x => x.Roadway == DeviceCode && x.TaskState == 140, TaskOrderBy);
+            return BaseDal.QueryFirst(x => x.Roadway == DeviceCode && x.TaskState == (int)TaskOutStatusEnum.OutletExecuting, TaskOrderBy);
 
         }
 
@@ -381,21 +381,21 @@ namespace DalreVan
         {
 
             return BaseDal.QueryFirst(x => x.Roadway == DeviceCode 
-            && x.TaskState == 145 
-            && x.RGVTaskType == 2 && x.NextAddress != "", TaskOrderBy);
+            && x.TaskState == (int)TaskOutStatusEnum.UnstackWaiting 
+            && x.RGVTaskType == (int)RGVTaskTypeEnum.TransferTask && x.NextAddress != "", TaskOrderBy);
         }
 
 
         public Dt_Task GetOutchachekouFinhuoTask(string DeviceCode, string curraderr)
         {
 
-            return BaseDal.QueryFirst(x => x.Roadway == DeviceCode && x.TaskState == 135 && x.RGVTaskType == 1 && x.CurrentAddress == curraderr, TaskOrderBy);
+            return BaseDal.QueryFirst(x => x.Roadway == DeviceCode && x.TaskState == (int)TaskOutStatusEnum.OutletWaiting && x.RGVTaskType == (int)RGVTaskTypeEnum.ChildCarTask && x.CurrentAddress == curraderr, TaskOrderBy);
 
         }
         public Dt_Task PickupWarehouse(string DeviceCode)
         {
 
-            return BaseDal.QueryFirst(x => x.Roadway == DeviceCode && x.TaskState == 200 && x.RGVTaskType == 1, TaskOrderBy);
+            return BaseDal.QueryFirst(x => x.Roadway == DeviceCode && x.TaskState == (int)TaskInStatusEnum.InNew && x.RGVTaskType == (int)RGVTaskTypeEnum.ChildCarTask, TaskOrderBy);
 
         }
 
@@ -403,31 +403,31 @@ namespace DalreVan
         {
 
             return BaseDal.QueryFirst(x => x.Roadway == DeviceCode 
-            && x.NextAddress != "" && (x.TaskState == 215 || x.TaskState == 300) 
-            && x.RGVTaskType == 2, TaskOrderBy);
+            && x.NextAddress != "" && (x.TaskState == (int)TaskInStatusEnum.TransferWaiting || x.TaskState == (int)TaskInStatusEnum.SourceUnconfirmed) 
+            && x.RGVTaskType == (int)RGVTaskTypeEnum.TransferTask, TaskOrderBy);
         }
 
         public Dt_Task MothermachinemovementTask(string DeviceCode)
         {
 
-            return BaseDal.QueryFirst(x => x.Roadway == DeviceCode && x.TaskState == 245 && x.RGVTaskType == 3, TaskOrderBy);
+            return BaseDal.QueryFirst(x => x.Roadway == DeviceCode && x.TaskState == (int)TaskInStatusEnum.MotherCarWaiting && x.RGVTaskType == (int)RGVTaskTypeEnum.MotherCarTask, TaskOrderBy);
         }
         public Dt_Task MothermachinemovementTask2(string DeviceCode)
         {
 
-            return BaseDal.QueryFirst(x => x.Roadway == DeviceCode && (x.TaskState == 245
-            || x.TaskState == 260 || x.TaskState == 290
-            || x.TaskState == 293 || x.TaskState == 295), TaskOrderBy);
+            return BaseDal.QueryFirst(x => x.Roadway == DeviceCode && (x.TaskState == (int)TaskInStatusEnum.MotherCarWaiting
+            || x.TaskState == (int)TaskInStatusEnum.MotherCarExecuting || x.TaskState == (int)TaskInStatusEnum.AtPickStation
+            || x.TaskState == (int)TaskInStatusEnum.StackerPicking || x.TaskState == (int)TaskInStatusEnum.InFinish), TaskOrderBy);
         }
         public Dt_Task MothermacTask(string DeviceCode)
         {
 
             return BaseDal.QueryFirst(x => x.Roadway == DeviceCode && 
-            (x.TaskState == 245 
-            || x.TaskState == 260 
-            || x.TaskState == 290 
-            || x.TaskState == 293 
-            || x.TaskState == 295), TaskOrderBy);
+            (x.TaskState == (int)TaskInStatusEnum.MotherCarWaiting 
+            || x.TaskState == (int)TaskInStatusEnum.MotherCarExecuting 
+            || x.TaskState == (int)TaskInStatusEnum.AtPickStation 
+            || x.TaskState == (int)TaskInStatusEnum.StackerPicking 
+            || x.TaskState == (int)TaskInStatusEnum.InFinish), TaskOrderBy);
         }
 
         public Dt_Task OutMothermaTask(string DeviceCode)
@@ -435,34 +435,34 @@ namespace DalreVan
 
             // The && binds tighter than ||. This matches state 100 on its own, or state 110
             // together with RGV type 3, the mother car task that an outbound task holds there.
-            return BaseDal.QueryFirst(x => x.Roadway == DeviceCode && (x.TaskState == 100
-                || x.TaskState == 110 && x.RGVTaskType == 3
+            return BaseDal.QueryFirst(x => x.Roadway == DeviceCode && (x.TaskState == (int)TaskOutStatusEnum.OutNew
+                || x.TaskState == (int)TaskOutStatusEnum.MotherCarExecuting && x.RGVTaskType == (int)RGVTaskTypeEnum.MotherCarTask
                 ), TaskOrderBy);
         }
         //获取母车放置子车任务
         public Dt_Task ViceChariotPlacingTask(string DeviceCode)
         {
 
-            return BaseDal.QueryFirst(x => x.Roadway == DeviceCode && x.TaskState == 235 && x.RGVTaskType == 2, TaskOrderBy);
+            return BaseDal.QueryFirst(x => x.Roadway == DeviceCode && x.TaskState == (int)TaskInStatusEnum.ChildCarPlacingWaiting && x.RGVTaskType == (int)RGVTaskTypeEnum.TransferTask, TaskOrderBy);
         }
         //获取母车拿取子车任务
         public Dt_Task ViceChariotPickupTask(string DeviceCode)
         {
 
-            return BaseDal.QueryFirst(x => x.Roadway == DeviceCode && x.TaskState == 225 && x.RGVTaskType == 1, TaskOrderBy);
+            return BaseDal.QueryFirst(x => x.Roadway == DeviceCode && x.TaskState == (int)TaskInStatusEnum.ChildCarWaiting && x.RGVTaskType == (int)RGVTaskTypeEnum.ChildCarTask, TaskOrderBy);
         }
         //获取副车路线任务
         public Dt_Task OutPickupZiche(string DeviceCode)
         {
 
             return BaseDal.QueryFirst(x => x.Roadway == DeviceCode &&
-            (x.TaskState == 115 || x.TaskState == 120) && x.RGVTaskType == 1, TaskOrderBy);
+            (x.TaskState == (int)TaskOutStatusEnum.ChildCarWaiting || x.TaskState == (int)TaskOutStatusEnum.ChildCarExecuting) && x.RGVTaskType == (int)RGVTaskTypeEnum.ChildCarTask, TaskOrderBy);
         }
         //接收子车放置子车任务
         public Dt_Task ViceChariotPickupTask2(string DeviceCode)
         {
 
-            return BaseDal.QueryFirst(x => x.Roadway == DeviceCode && (x.TaskState == 225 || x.TaskState == 230 || x.TaskState == 235 || x.TaskState == 240 || x.TaskState == 245), TaskOrderBy);
+            return BaseDal.QueryFirst(x => x.Roadway == DeviceCode && (x.TaskState == (int)TaskInStatusEnum.ChildCarWaiting || x.TaskState == (int)TaskInStatusEnum.ChildCarExecuting || x.TaskState == (int)TaskInStatusEnum.ChildCarPlacingWaiting || x.TaskState == (int)TaskInStatusEnum.ChildCarPlacing || x.TaskState == (int)TaskInStatusEnum.MotherCarWaiting), TaskOrderBy);
         }
 
         /// <summary>
@@ -482,7 +482,7 @@ namespace DalreVan
                     // For tasktype 1, only the first inbound task waiting at 300 is updated. Any
                     // other value targets the first outbound task whose next address is still
                     // empty.
-                    dt_Task = BaseDal.QueryFirst(x => x.TaskType == 200 && x.TaskState == 300);
+                    dt_Task = BaseDal.QueryFirst(x => x.TaskType == (int)TaskInboundTypeEnum.Inbound && x.TaskState == (int)TaskInStatusEnum.SourceUnconfirmed);
                     if (dt_Task == null)
                     {
                         return webResponseContent.Error("未找到需要修改的任务，无需修改");
@@ -493,7 +493,7 @@ namespace DalreVan
                 }
                 else
                 {
-                    dt_Task = BaseDal.QueryFirst(x => x.TaskType == 100 && x.NextAddress == "");
+                    dt_Task = BaseDal.QueryFirst(x => x.TaskType == (int)TaskOutboundTypeEnum.Outbound && x.NextAddress == "");
                     if (dt_Task == null)
                     {
                         return webResponseContent.Error("未找到需要修改的任务，无需修改");
@@ -564,13 +564,13 @@ namespace DalreVan
                 // Setting an exception message also suspends the task. The state becomes 297 for
                 // inbound and 197 for outbound, which are the states TaskStatusRecovery accepts.
                 // Other task types keep their state and only get the message.
-                if (DtTask.TaskType == 200)
+                if (DtTask.TaskType == (int)TaskInboundTypeEnum.Inbound)
                 {
-                    DtTask.TaskState = 297;
+                    DtTask.TaskState = (int)TaskInStatusEnum.InPending;
                 }
-                else if (DtTask.TaskType == 100)
+                else if (DtTask.TaskType == (int)TaskOutboundTypeEnum.Outbound)
                 {
-                    DtTask.TaskState = 197;
+                    DtTask.TaskState = (int)TaskOutStatusEnum.OutPending;
                 }
 
                 DtTask.ExceptionMessage = message;
@@ -599,9 +599,9 @@ namespace DalreVan
                 // Inbound tasks at 300 are excluded here and handled by the explicit branch below,
                 // which moves them to 301. States from 295 upward have no enum successor to move
                 // to.
-                if (task.TaskType == 200 && task.TaskState != 300)
+                if (task.TaskType == (int)TaskInboundTypeEnum.Inbound && task.TaskState != (int)TaskInStatusEnum.SourceUnconfirmed)
                 {
-                    if (task.TaskState >= 295)
+                    if (task.TaskState >= (int)TaskInStatusEnum.InFinish)
                     {
                         return webResponseContent = WebResponseContent.Instance.Error($"该任务状态不可跳转到下一步,任务号:【{task.TaskNum}】,任务状态:【{task.TaskState}】");
                     }
@@ -610,19 +610,19 @@ namespace DalreVan
                     // below rejects it before saving.
                     task.TaskState = TaskEnumHelper.GetNextNotCompletedStatus<TaskInStatusEnum>(task.TaskState);
                 }
-                else if (task.TaskType == 100)
+                else if (task.TaskType == (int)TaskOutboundTypeEnum.Outbound)
                 {
                     // Outbound states from 190 upward are final or suspended, so they cannot
                     // advance.
-                    if (task.TaskState >= 190)
+                    if (task.TaskState >= (int)TaskOutStatusEnum.OutFinish)
                     {
                         return webResponseContent = WebResponseContent.Instance.Error($"该任务状态不可跳转到下一步,任务号:【{task.TaskNum}】,任务状态:【{task.TaskState}】");
                     }
                     task.TaskState = TaskEnumHelper.GetNextNotCompletedStatus<TaskOutStatusEnum>(task.TaskState);
                 }
-                else if (task.TaskType == 200 && task.TaskState == 300)
+                else if (task.TaskType == (int)TaskInboundTypeEnum.Inbound && task.TaskState == (int)TaskInStatusEnum.SourceUnconfirmed)
                 {
-                    task.TaskState = 301;
+                    task.TaskState = (int)TaskInStatusEnum.Returning;
                 }
                 else
                 {
@@ -668,7 +668,7 @@ namespace DalreVan
                 }
                 // Only the suspended states 297 (inbound) and 197 (outbound) that
                 // UpdateTaskExceptionMessage sets can be recovered.
-                if (task.TaskState != 297 && task.TaskState != 197)
+                if (task.TaskState != (int)TaskInStatusEnum.InPending && task.TaskState != (int)TaskOutStatusEnum.OutPending)
                 {
                     return webResponseContent = WebResponseContent.Instance.Error($"该任务状态不可恢复,任务号:【{taskNum}】,任务状态:【{task.TaskState}】");
                 }
@@ -685,10 +685,10 @@ namespace DalreVan
                     switch (TaskEnumHelper.GetTaskTypeGroup(task.TaskType))
                     {
                         case TaskTypeGroup.TaskIn:
-                            task.TaskState = 200;
+                            task.TaskState = (int)TaskInStatusEnum.InNew;
                             break;
                         case TaskTypeGroup.ExTask:
-                            task.TaskState = 100;
+                            task.TaskState = (int)TaskOutStatusEnum.OutNew;
                             break;
                     }
                 }
@@ -732,37 +732,37 @@ namespace DalreVan
                 // alone would pick the wrong row. Each branch fixes the exact prior state and
                 // address. For example, 225 at "1061" returns to the 240 row whose next address
                 // was "1061".
-                if (task.TaskState == 225 && task.CurrentAddress == "1061" && (task.NextAddress == "1091" || task.NextAddress == "1081"))
+                if (task.TaskState == (int)TaskInStatusEnum.ChildCarWaiting && task.CurrentAddress == "1061" && (task.NextAddress == "1091" || task.NextAddress == "1081"))
                 {
-                    LatestTaskExecuteDetail = _taskExecuteDetailRepository.QueryFirst(x => x.TaskId == task.TaskId && x.TaskState == 240 && x.NextAddress == "1061" && x.TaskState > 0, new Dictionary<string, OrderByType> { { "TaskDetailId", OrderByType.Desc } });
+                    LatestTaskExecuteDetail = _taskExecuteDetailRepository.QueryFirst(x => x.TaskId == task.TaskId && x.TaskState == (int)TaskInStatusEnum.ChildCarPlacing && x.NextAddress == "1061" && x.TaskState > 0, new Dictionary<string, OrderByType> { { "TaskDetailId", OrderByType.Desc } });
                 }
-                else if (task.TaskState == 240 && task.CurrentAddress == "1021" && task.NextAddress == "1061")
+                else if (task.TaskState == (int)TaskInStatusEnum.ChildCarPlacing && task.CurrentAddress == "1021" && task.NextAddress == "1061")
                 {
-                    LatestTaskExecuteDetail = _taskExecuteDetailRepository.QueryFirst(x => x.TaskId == task.TaskId && x.TaskState == 235 && x.CurrentAddress == "1021" && x.TaskState > 0, new Dictionary<string, OrderByType> { { "TaskDetailId", OrderByType.Desc } });
+                    LatestTaskExecuteDetail = _taskExecuteDetailRepository.QueryFirst(x => x.TaskId == task.TaskId && x.TaskState == (int)TaskInStatusEnum.ChildCarPlacingWaiting && x.CurrentAddress == "1021" && x.TaskState > 0, new Dictionary<string, OrderByType> { { "TaskDetailId", OrderByType.Desc } });
                 }
-                else if (task.TaskState == 235 && task.CurrentAddress == "1021" && task.NextAddress == "1061")
+                else if (task.TaskState == (int)TaskInStatusEnum.ChildCarPlacingWaiting && task.CurrentAddress == "1021" && task.NextAddress == "1061")
                 {
-                    LatestTaskExecuteDetail = _taskExecuteDetailRepository.QueryFirst(x => x.TaskId == task.TaskId && x.TaskState == 230 && x.CurrentAddress == "1021" && x.TaskState > 0, new Dictionary<string, OrderByType> { { "TaskDetailId", OrderByType.Desc } });
+                    LatestTaskExecuteDetail = _taskExecuteDetailRepository.QueryFirst(x => x.TaskId == task.TaskId && x.TaskState == (int)TaskInStatusEnum.ChildCarExecuting && x.CurrentAddress == "1021" && x.TaskState > 0, new Dictionary<string, OrderByType> { { "TaskDetailId", OrderByType.Desc } });
                 }
-                else if (task.TaskState == 230 && task.CurrentAddress == "1021" && task.NextAddress == "1061")
+                else if (task.TaskState == (int)TaskInStatusEnum.ChildCarExecuting && task.CurrentAddress == "1021" && task.NextAddress == "1061")
                 {
-                    LatestTaskExecuteDetail = _taskExecuteDetailRepository.QueryFirst(x => x.TaskId == task.TaskId && x.TaskState == 225 && x.CurrentAddress == "1021" && x.TaskState > 0, new Dictionary<string, OrderByType> { { "TaskDetailId", OrderByType.Desc } });
+                    LatestTaskExecuteDetail = _taskExecuteDetailRepository.QueryFirst(x => x.TaskId == task.TaskId && x.TaskState == (int)TaskInStatusEnum.ChildCarWaiting && x.CurrentAddress == "1021" && x.TaskState > 0, new Dictionary<string, OrderByType> { { "TaskDetailId", OrderByType.Desc } });
                 }
-                else if (task.TaskState == 115 && task.CurrentAddress == "1131" && task.NextAddress == "1171")
+                else if (task.TaskState == (int)TaskOutStatusEnum.ChildCarWaiting && task.CurrentAddress == "1131" && task.NextAddress == "1171")
                 {
-                    LatestTaskExecuteDetail = _taskExecuteDetailRepository.QueryFirst(x => x.TaskId == task.TaskId && x.TaskState == 130 && x.NextAddress == "1131" && x.TaskState > 0, new Dictionary<string, OrderByType> { { "TaskDetailId", OrderByType.Desc } });
+                    LatestTaskExecuteDetail = _taskExecuteDetailRepository.QueryFirst(x => x.TaskId == task.TaskId && x.TaskState == (int)TaskOutStatusEnum.TransferExecuting && x.NextAddress == "1131" && x.TaskState > 0, new Dictionary<string, OrderByType> { { "TaskDetailId", OrderByType.Desc } });
                 }
-                else if (task.TaskState == 130 && (task.CurrentAddress == "1101" || task.CurrentAddress == "1121") && task.NextAddress == "1131")
+                else if (task.TaskState == (int)TaskOutStatusEnum.TransferExecuting && (task.CurrentAddress == "1101" || task.CurrentAddress == "1121") && task.NextAddress == "1131")
                 {
-                    LatestTaskExecuteDetail = _taskExecuteDetailRepository.QueryFirst(x => x.TaskId == task.TaskId && x.TaskState == 125 && x.NextAddress == "1131" && x.TaskState > 0, new Dictionary<string, OrderByType> { { "TaskDetailId", OrderByType.Desc } });
+                    LatestTaskExecuteDetail = _taskExecuteDetailRepository.QueryFirst(x => x.TaskId == task.TaskId && x.TaskState == (int)TaskOutStatusEnum.TransferWaiting && x.NextAddress == "1131" && x.TaskState > 0, new Dictionary<string, OrderByType> { { "TaskDetailId", OrderByType.Desc } });
                 }
-                else if (task.TaskState == 125 && (task.CurrentAddress == "1101" || task.CurrentAddress == "1121") && task.NextAddress == "1131")
+                else if (task.TaskState == (int)TaskOutStatusEnum.TransferWaiting && (task.CurrentAddress == "1101" || task.CurrentAddress == "1121") && task.NextAddress == "1131")
                 {
-                    LatestTaskExecuteDetail = _taskExecuteDetailRepository.QueryFirst(x => x.TaskId == task.TaskId && x.TaskState == 120 && x.NextAddress == "1131" && x.TaskState > 0, new Dictionary<string, OrderByType> { { "TaskDetailId", OrderByType.Desc } });
+                    LatestTaskExecuteDetail = _taskExecuteDetailRepository.QueryFirst(x => x.TaskId == task.TaskId && x.TaskState == (int)TaskOutStatusEnum.ChildCarExecuting && x.NextAddress == "1131" && x.TaskState > 0, new Dictionary<string, OrderByType> { { "TaskDetailId", OrderByType.Desc } });
                 }
-                else if (task.TaskState == 120 && (task.CurrentAddress == "1101" || task.CurrentAddress == "1121") && task.NextAddress == "1131")
+                else if (task.TaskState == (int)TaskOutStatusEnum.ChildCarExecuting && (task.CurrentAddress == "1101" || task.CurrentAddress == "1121") && task.NextAddress == "1131")
                 {
-                    LatestTaskExecuteDetail = _taskExecuteDetailRepository.QueryFirst(x => x.TaskId == task.TaskId && x.TaskState == 115 && x.NextAddress == "1131" && x.TaskState > 0, new Dictionary<string, OrderByType> { { "TaskDetailId", OrderByType.Desc } });
+                    LatestTaskExecuteDetail = _taskExecuteDetailRepository.QueryFirst(x => x.TaskId == task.TaskId && x.TaskState == (int)TaskOutStatusEnum.ChildCarWaiting && x.NextAddress == "1131" && x.TaskState > 0, new Dictionary<string, OrderByType> { { "TaskDetailId", OrderByType.Desc } });
                 }
                 else
                 {
@@ -780,13 +780,13 @@ namespace DalreVan
                     task.RGVTaskType = LatestTaskExecuteDetail.RGVTaskType;
                     task.Roadway = LatestTaskExecuteDetail.Roadway;
                 }
-                else if (task.TaskState == 210)
+                else if (task.TaskState == (int)TaskInStatusEnum.FeedInExecuting)
                 {
-                    task.TaskState = 200;
+                    task.TaskState = (int)TaskInStatusEnum.InNew;
                 }
-                else if (task.TaskState == 110)
+                else if (task.TaskState == (int)TaskOutStatusEnum.MotherCarExecuting)
                 {
-                    task.TaskState = 100;
+                    task.TaskState = (int)TaskOutStatusEnum.OutNew;
                 }
                 else
                 {
@@ -888,21 +888,21 @@ namespace DalreVan
             var oldTaskStatus = task.TaskState;
             try
             {
-                if (task.TaskType == 200)
+                if (task.TaskType == (int)TaskInboundTypeEnum.Inbound)
                 {
                     // For an inbound task whose next address is "1001" or "1002", this skips the
                     // state machine and jumps straight to 302. The block below then reports and
                     // removes it.
                     if (task.NextAddress == "1001" || task.NextAddress == "1002")
                     {
-                        task.TaskState = 302;
+                        task.TaskState = (int)TaskInStatusEnum.ReturnFinish;
                     }
                     else
                     {
                         HandleInboundTask(task);
                     }
                 }
-                else if (task.TaskType == 100)
+                else if (task.TaskType == (int)TaskOutboundTypeEnum.Outbound)
                 {
                     HandleOutboundTask(task);
                 }
@@ -920,7 +920,7 @@ namespace DalreVan
 
                 // States 290, 190 and 302 are the end states that the transitions above can
                 // produce. Reaching one of them triggers the upstream result report.
-                if (task.TaskState == 290 || task.TaskState == 190 || task.TaskState == 302)
+                if (task.TaskState == (int)TaskInStatusEnum.AtPickStation || task.TaskState == (int)TaskOutStatusEnum.OutFinish || task.TaskState == (int)TaskInStatusEnum.ReturnFinish)
                 {
                     // When the destination is "1001"/"1002", the task is archived and deleted
                     // right after reporting, so it leaves the live table in this call; a failed
@@ -934,11 +934,11 @@ namespace DalreVan
                             BaseDal.DeleteData(task);
                         }
                     }
-                    else if (task.TaskType == 200 && task.NextAddress != "1001" && task.NextAddress != "1002")
+                    else if (task.TaskType == (int)TaskInboundTypeEnum.Inbound && task.NextAddress != "1001" && task.NextAddress != "1002")
                     {
                         TaskResultIn(task.LJTaskNum.ToString(), "", 2, "");
                     }
-                    else if (task.TaskType == 100)
+                    else if (task.TaskType == (int)TaskOutboundTypeEnum.Outbound)
                     {
                         TaskResultOut(task.LJTaskNum.ToString(), task.NextAddress, 2, "");//出库任务带目标地址回复
                     }
@@ -968,8 +968,8 @@ namespace DalreVan
             {
                 return WebResponseContent.Instance.Error($"未找到该任务信息,任务号:【{taskNum}】");
             }
-            task.TaskState = 296;
-            task.RGVTaskType = 2;
+            task.TaskState = (int)TaskInStatusEnum.InException;
+            task.RGVTaskType = (int)RGVTaskTypeEnum.TransferTask;
 
             BaseDal.UpdateData(task);
             return WebResponseContent.Instance.OK();
@@ -991,24 +991,24 @@ namespace DalreVan
             switch (task.TaskState)
             {
 
-                case 210:
-                    task.TaskState = 215;
-                    task.RGVTaskType = 2;
+                case (int)TaskInStatusEnum.FeedInExecuting:
+                    task.TaskState = (int)TaskInStatusEnum.TransferWaiting;
+                    task.RGVTaskType = (int)RGVTaskTypeEnum.TransferTask;
                     task.NextAddress = "1021";
                     break;
-                case 220:
+                case (int)TaskInStatusEnum.TransferExecuting:
                     // 判断任务所走的巷道
                     HandleInboundRelease(task);
                     break;
-                case 230:
-                    task.RGVTaskType = 2;
-                    task.TaskState = 235;
+                case (int)TaskInStatusEnum.ChildCarExecuting:
+                    task.RGVTaskType = (int)RGVTaskTypeEnum.TransferTask;
+                    task.TaskState = (int)TaskInStatusEnum.ChildCarPlacingWaiting;
                     break;
-                case 240:
+                case (int)TaskInStatusEnum.ChildCarPlacing:
                     HandleInboundZichemove(task);
                     break;
-                case 260:
-                    task.TaskState = 290;
+                case (int)TaskInStatusEnum.MotherCarExecuting:
+                    task.TaskState = (int)TaskInStatusEnum.AtPickStation;
                     break;
                 default:
                     throw new InvalidOperationException($"未知的入库任务状态: {task.TaskState}");
@@ -1018,8 +1018,8 @@ namespace DalreVan
         //入库任务的母车道路释放分支
         private void HandleInboundRelease(Dt_Task task)
         {
-            task.TaskState = 225; 
-            task.RGVTaskType = 1;
+            task.TaskState = (int)TaskInStatusEnum.ChildCarWaiting; 
+            task.RGVTaskType = (int)RGVTaskTypeEnum.ChildCarTask;
 
             // The route is first chosen by the task's own target (ChildPosi == TargetAddress).
             // Targets other than "1" and "2" then replace it with the route toward "1061". The
@@ -1045,8 +1045,8 @@ namespace DalreVan
             // while one exists.
             if (task.TargetAddress == "1" || task.TargetAddress == "2")
             {
-                task.TaskState = 245;
-                task.RGVTaskType = 3;
+                task.TaskState = (int)TaskInStatusEnum.MotherCarWaiting;
+                task.RGVTaskType = (int)RGVTaskTypeEnum.MotherCarTask;
 
                 router = _routerRepository.QueryFirst(x => x.IsEnd == true && x.StartPosi == task.NextAddress && x.InOutType == 1);
                 task.CurrentAddress = router.StartPosi;
@@ -1062,8 +1062,8 @@ namespace DalreVan
                 if (nextRouterStart != null)
                 {
                     //子车到子车
-                    task.TaskState = 225; 
-                    task.RGVTaskType = 1;
+                    task.TaskState = (int)TaskInStatusEnum.ChildCarWaiting; 
+                    task.RGVTaskType = (int)RGVTaskTypeEnum.ChildCarTask;
                     task.CurrentAddress = nextRouterStart.StartPosi;
                     task.NextAddress = nextRouterStart.NextPosi;
                     task.Roadway = nextRouterStart.ChildPosiDeviceCode;
@@ -1074,8 +1074,8 @@ namespace DalreVan
                     var nextRouterEnd = _routerRepository.QueryFirst(x => x.StartPosi == task.NextAddress && x.InOutType == 1 && x.ChildPosi == task.TargetAddress && x.IsEnd == true);
                     // The end-route query result is used without a null check. A missing end route
                     // throws here, and UpdateTaskStatus catches it.
-                    task.TaskState = 245;
-                    task.RGVTaskType = 3;
+                    task.TaskState = (int)TaskInStatusEnum.MotherCarWaiting;
+                    task.RGVTaskType = (int)RGVTaskTypeEnum.MotherCarTask;
                     task.CurrentAddress = nextRouterEnd.StartPosi;
                     task.NextAddress = nextRouterEnd.NextPosi;
                     task.Roadway = nextRouterEnd.ChildPosiDeviceCode;
@@ -1094,7 +1094,7 @@ namespace DalreVan
             // starting at the current next address and becomes 115 with RGV type 1.
             switch (task.TaskState)
             {
-                case 110:
+                case (int)TaskOutStatusEnum.MotherCarExecuting:
                     // Outbound routes are matched only on the start address and InOutType 2. The
                     // first matching row is used, so the route table must hold one outbound row
                     // per start position.
@@ -1103,22 +1103,22 @@ namespace DalreVan
                     task.CurrentAddress = router.StartPosi;
                     task.NextAddress = router.NextPosi;
                     task.Roadway = router.ChildPosiDeviceCode;
-                    task.TaskState = 115;
-                    task.RGVTaskType = 1;
+                    task.TaskState = (int)TaskOutStatusEnum.ChildCarWaiting;
+                    task.RGVTaskType = (int)RGVTaskTypeEnum.ChildCarTask;
                     break;
-                case 120:
-                    task.TaskState = 125;
-                    task.RGVTaskType = 2;
+                case (int)TaskOutStatusEnum.ChildCarExecuting:
+                    task.TaskState = (int)TaskOutStatusEnum.TransferWaiting;
+                    task.RGVTaskType = (int)RGVTaskTypeEnum.TransferTask;
                     break;
-                case 130:
+                case (int)TaskOutStatusEnum.TransferExecuting:
                     HandleOutboundZicheRelease(task);
                     break;
-                case 140:
-                    task.TaskState = 145;
-                    task.RGVTaskType = 2;
+                case (int)TaskOutStatusEnum.OutletExecuting:
+                    task.TaskState = (int)TaskOutStatusEnum.UnstackWaiting;
+                    task.RGVTaskType = (int)RGVTaskTypeEnum.TransferTask;
                     break;
-                case 150:
-                    task.TaskState = 190;
+                case (int)TaskOutStatusEnum.Unstacking:
+                    task.TaskState = (int)TaskOutStatusEnum.OutFinish;
                     break;
                 default:
                     throw new InvalidOperationException($"未知的出库任务状态: {task.TaskState}");
@@ -1139,8 +1139,8 @@ namespace DalreVan
             // GetOutchachekouFinhuoTask looks for.
             if (router.IsEnd)
             {
-                task.TaskState = 135;
-                task.RGVTaskType = 1;
+                task.TaskState = (int)TaskOutStatusEnum.OutletWaiting;
+                task.RGVTaskType = (int)RGVTaskTypeEnum.ChildCarTask;
                 task.Roadway = "RGV118";
                 task.CurrentAddress = "1171";
                 task.NextAddress = "";
@@ -1154,8 +1154,8 @@ namespace DalreVan
                 {
                     throw new InvalidOperationException("未找到下一个路由信息");
                 }
-                task.TaskState = 115;
-                task.RGVTaskType = 1;
+                task.TaskState = (int)TaskOutStatusEnum.ChildCarWaiting;
+                task.RGVTaskType = (int)RGVTaskTypeEnum.ChildCarTask;
                 task.CurrentAddress = nextRouter.StartPosi;
                 task.NextAddress = nextRouter.NextPosi;
                 task.Roadway = nextRouter.ChildPosiDeviceCode;
@@ -1321,7 +1321,7 @@ namespace DalreVan
                     {
                         if (item.status == 1)
                         {
-                            var dt_task = BaseDal.QueryFirst(x => x.TaskType == 200 && x.TaskState == 290 && x.Roadway == item.rgvTag);
+                            var dt_task = BaseDal.QueryFirst(x => x.TaskType == (int)TaskInboundTypeEnum.Inbound && x.TaskState == (int)TaskInStatusEnum.AtPickStation && x.Roadway == item.rgvTag);
                             if (dt_task == null)
                             {
 
@@ -1329,13 +1329,13 @@ namespace DalreVan
                                 expoReverse.msg = $"明和WCS未找到需要取货的任务";
                                 return expoReverse;
                             }
-                            dt_task.TaskState = 293;
+                            dt_task.TaskState = (int)TaskInStatusEnum.StackerPicking;
                             BaseDal.UpdateData(dt_task);
                             expoReverse.code = 0;
                         }
                         else if (item.status == 2)
                         {
-                            var dt_task = BaseDal.QueryFirst(x => x.TaskType == 200 && x.TaskState == 293 && x.Roadway == item.rgvTag);
+                            var dt_task = BaseDal.QueryFirst(x => x.TaskType == (int)TaskInboundTypeEnum.Inbound && x.TaskState == (int)TaskInStatusEnum.StackerPicking && x.Roadway == item.rgvTag);
                             if (dt_task == null)
                             {
 
@@ -1343,7 +1343,7 @@ namespace DalreVan
                                 expoReverse.msg = $"明和WCS未找到需要取货的任务";
                                 return expoReverse;
                             }
-                            dt_task.TaskState = 295;
+                            dt_task.TaskState = (int)TaskInStatusEnum.InFinish;
                             // The history row is written with state 295 before the live row is
                             // deleted. A failed history insert keeps the live task and is reported.
                             // There is no transaction, so a failed delete leaves the task in both
@@ -1439,7 +1439,7 @@ namespace DalreVan
             {
                 // Only inbound tasks are loaded, so outbound task numbers always come back as not
                 // found.
-                List<Dt_Task> tasks = BaseDal.QueryData(x => x.TaskType == 200);
+                List<Dt_Task> tasks = BaseDal.QueryData(x => x.TaskType == (int)TaskInboundTypeEnum.Inbound);
                 foreach (var item in taskcanceled.data)
                 {
                     if (taskcanceled == null)
@@ -1456,9 +1456,9 @@ namespace DalreVan
                         // A task can only be cancelled while it is still at creation state 200. It
                         // is archived with 298 and then removed. Any other state stops the batch
                         // with code 0 and a message.
-                        if (dt_Task.TaskState == 200)
+                        if (dt_Task.TaskState == (int)TaskInStatusEnum.InNew)
                         {
-                            dt_Task.TaskState = 298;
+                            dt_Task.TaskState = (int)TaskInStatusEnum.InCancel;
                             _task_HtyService.AddTaskHty(dt_Task);
                             BaseDal.DeleteData(dt_Task);
                             expoReverse.code = 0;
@@ -1707,11 +1707,11 @@ namespace DalreVan
                     // report has still gone out.
                     TaskResultIn(Task.LJTaskNum.ToString(), Task.NextAddress, 3, "手动完成");
                 }
-                else if (Task.TaskType == 200 && Task.NextAddress != "1001" && Task.NextAddress != "1002")
+                else if (Task.TaskType == (int)TaskInboundTypeEnum.Inbound && Task.NextAddress != "1001" && Task.NextAddress != "1002")
                 {
                     TaskResultIn(Task.LJTaskNum.ToString(), "", 2, "手动完成");
                 }
-                else if (Task.TaskType == 100)
+                else if (Task.TaskType == (int)TaskOutboundTypeEnum.Outbound)
                 {
                     TaskResultOut(Task.LJTaskNum.ToString(), Task.NextAddress, 2, "手动完成");//出库任务带目标地址回复
                 }
@@ -1765,7 +1765,7 @@ namespace DalreVan
                 // The history state depends on the task type, not the current state. Inbound types
                 // (200 and above) record 298 and everything else records 198. This pairs with the
                 // 200/100 split used throughout this class.
-                hty.TaskState = Task.TaskType >= 200 ? 298 : 198;
+                hty.TaskState = Task.TaskType >= (int)TaskInboundTypeEnum.Inbound ? (int)TaskInStatusEnum.InCancel : (int)TaskOutStatusEnum.OutCancel;
                 hty.SourceAddress = Task.SourceAddress;
                 hty.TargetAddress = Task.TargetAddress;
                 hty.CurrentAddress = Task.CurrentAddress;
@@ -1793,7 +1793,7 @@ namespace DalreVan
                 {
                     TaskResultIn(Task.LJTaskNum.ToString(), Task.NextAddress, 3, "任务取消");
                 }
-                else if (Task.TaskType == 200)
+                else if (Task.TaskType == (int)TaskInboundTypeEnum.Inbound)
                 {
                     TaskResultIn(Task.LJTaskNum.ToString(), "", 3, "任务取消");
                 }
@@ -1839,34 +1839,34 @@ namespace DalreVan
             // machine must be added here, or the manual next-step action rejects it.
             switch (Task.TaskState)
             {
-                case 100:
-                case 115:
-                case 125:
-                case 135:
-                case 145:
-                case 200:
-                case 215:
-                case 225:
-                case 235:
-                case 245:
+                case (int)TaskOutStatusEnum.OutNew:
+                case (int)TaskOutStatusEnum.ChildCarWaiting:
+                case (int)TaskOutStatusEnum.TransferWaiting:
+                case (int)TaskOutStatusEnum.OutletWaiting:
+                case (int)TaskOutStatusEnum.UnstackWaiting:
+                case (int)TaskInStatusEnum.InNew:
+                case (int)TaskInStatusEnum.TransferWaiting:
+                case (int)TaskInStatusEnum.ChildCarWaiting:
+                case (int)TaskInStatusEnum.ChildCarPlacingWaiting:
+                case (int)TaskInStatusEnum.MotherCarWaiting:
                     webResponseContent = UpdateTaskStatusToNext(Task);
                     break;
-                case 110:
-                case 120:
-                case 130:
-                case 140:
-                case 150:
-                case 210:
-                case 220:
-                case 230:
-                case 240:
-                case 260:
+                case (int)TaskOutStatusEnum.MotherCarExecuting:
+                case (int)TaskOutStatusEnum.ChildCarExecuting:
+                case (int)TaskOutStatusEnum.TransferExecuting:
+                case (int)TaskOutStatusEnum.OutletExecuting:
+                case (int)TaskOutStatusEnum.Unstacking:
+                case (int)TaskInStatusEnum.FeedInExecuting:
+                case (int)TaskInStatusEnum.TransferExecuting:
+                case (int)TaskInStatusEnum.ChildCarExecuting:
+                case (int)TaskInStatusEnum.ChildCarPlacing:
+                case (int)TaskInStatusEnum.MotherCarExecuting:
                     webResponseContent = UpdateTaskStatus(Task.TaskNum);
                     break;
                 // 290 is the inbound state where the task waits at the station for the pick/put
                 // handshake in StkPickPutStatus. That handshake moves it to 293 and then 295, so
                 // the manual step is refused here.
-                case 290:
+                case (int)TaskInStatusEnum.AtPickStation:
                     return WebResponseContent.Instance.Error("RGV部分任务已走位,不可往下执行");
 
                 default:
