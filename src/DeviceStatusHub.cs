@@ -12,11 +12,11 @@ namespace DalreVan
         /// <summary>
         /// 开始或停止设备状态监控
         /// </summary>
-        /// <param name="offo">1 表示开始，其他值表示停止</param>
-        public async Task StartDeviceStatusUpdates(int offo)
+        /// <param name="onOff">1 表示开始，其他值表示停止</param>
+        public async Task StartDeviceStatusUpdates(int onOff)
         {
             // Any value other than exactly 1, including 0 and negatives, takes the stop branch.
-            if (offo == 1)
+            if (onOff == 1)
             {
                 await Clients.Caller.SendAsync("ReceiveDeviceStatusUpdate", "开始设备状态监控");
                 

@@ -216,12 +216,12 @@ namespace DalreVan
         }
         /// <summary>
         /// Returns null when no entry matches all three keys: child code, parameter name and
-        /// parameter type. SCAddress is compared with DeviceChildCode, and every caller passes the
+        /// parameter type. deviceChildCode is compared with DeviceChildCode, and every caller passes the
         /// device code here.
         /// </summary>
-        public static DeviceProDTO GetRGVDeviceProDTO(SpeStackerCrane Commonstacker, string SCAddress, string DeviceProParamName, string DeviceProParamType)
+        public static DeviceProDTO GetRGVDeviceProDTO(SpeStackerCrane Commonstacker, string deviceChildCode, string DeviceProParamName, string DeviceProParamType)
         {
-            return Commonstacker.DeviceProDTOs.FirstOrDefault(x => x.DeviceChildCode == SCAddress && x.DeviceProParamName == DeviceProParamName && x.DeviceProParamType == DeviceProParamType); ;
+            return Commonstacker.DeviceProDTOs.FirstOrDefault(x => x.DeviceChildCode == deviceChildCode && x.DeviceProParamName == DeviceProParamName && x.DeviceProParamType == DeviceProParamType);
         }
 
         /// <summary>
@@ -310,10 +310,10 @@ namespace DalreVan
                 var device = Storage.Devices.FirstOrDefault(x => x.DeviceCode == deviceName);
                 if (device == null) { continue; };
                 SpeStackerCrane Commonstacker = (SpeStackerCrane)device;
-                DeviceProDTO xpentimer = GetRGVDeviceProDTO(Commonstacker, deviceName, "RGV_Faultcode", "ReadDeviceCommand");
-                // A null xpentimer, meaning no RGV_Faultcode entry, throws here instead of being
+                DeviceProDTO faultCodeDto = GetRGVDeviceProDTO(Commonstacker, deviceName, "RGV_Faultcode", "ReadDeviceCommand");
+                // A null faultCodeDto, meaning no RGV_Faultcode entry, throws here instead of being
                 // skipped.
-                if (GetLine(Commonstacker, xpentimer.DeviceProAddress) != 0)
+                if (GetLine(Commonstacker, faultCodeDto.DeviceProAddress) != 0)
                 {
                     return true;
                 }
@@ -331,8 +331,8 @@ namespace DalreVan
             // An unknown device code gives an error response with a null message.
             if (device == null) { return content.Error(null); };
             SpeStackerCrane Commonstacker = (SpeStackerCrane)device;
-            DeviceProDTO xpentimer = GetRGVDeviceProDTO(Commonstacker, DeviceName, "RGV_Faultcode", "ReadDeviceCommand");
-            var value = GetLine(Commonstacker, xpentimer.DeviceProAddress);
+            DeviceProDTO faultCodeDto = GetRGVDeviceProDTO(Commonstacker, DeviceName, "RGV_Faultcode", "ReadDeviceCommand");
+            var value = GetLine(Commonstacker, faultCodeDto.DeviceProAddress);
             string message = "";
             // Each vehicle group numbers its fault codes differently, so the same code means
             // different things: 2 is a forward radar alarm on RGV118 but a forward limit alarm on
@@ -340,15 +340,15 @@ namespace DalreVan
             // message with OK.
             if (DeviceName == "RGV118")
             {
-                message = GetAlarmMessage(value);
+                message = GetMaterialOutAlarmMessage(value);
             }
             else if (DeviceName == "RGV111" || DeviceName == "RGV116")
             {
-                message = GetAlarmMessage2(value);
+                message = GetTransferCarAlarmMessage(value);
             }
             else if (DeviceName == "RGV110" || DeviceName == "RGV112" || DeviceName == "RGV114" || DeviceName == "RGV115")
             {
-                message = GetAlarmMessage3(value);
+                message = GetMotherCarAlarmMessage(value);
             }
             return content.OK(null, message);
         }
@@ -357,7 +357,7 @@ namespace DalreVan
         /// </summary>
         /// <param name="alarmCode"></param>
         /// <returns></returns>
-        private string GetAlarmMessage(int alarmCode)
+        private string GetMaterialOutAlarmMessage(int alarmCode)
         {
             var alarmMessages = new Dictionary<int, string>
              {
@@ -408,7 +408,7 @@ namespace DalreVan
         /// </summary>
         /// <param name="alarmCode"></param>
         /// <returns></returns>
-        private string GetAlarmMessage2(int alarmCode)
+        private string GetTransferCarAlarmMessage(int alarmCode)
         {
             var alarmMessages = new Dictionary<int, string>
             {
@@ -442,7 +442,7 @@ namespace DalreVan
         /// </summary>
         /// <param name="alarmCode"></param>
         /// <returns></returns>
-        private string GetAlarmMessage3(int alarmCode)
+        private string GetMotherCarAlarmMessage(int alarmCode)
         {
             var alarmMessages = new Dictionary<int, string>
             {

@@ -501,24 +501,24 @@ namespace DalreVan
         /// <summary>
         /// 获取共享输送线参数
         /// </summary>
-        public static int ReadCommonConveyorLineData(CommonConveyorLine Commonstacker, string DeviceProDataBlock)
+        public static int ReadCommonConveyorLineData(CommonConveyorLine conveyorLine, string DeviceProDataBlock)
         {
             // The value is read as a 16-bit short and widened to int. Values therefore range from
             // -32768 to 32767.
-            return Commonstacker.Communicator.Read<short>(DeviceProDataBlock);
+            return conveyorLine.Communicator.Read<short>(DeviceProDataBlock);
         }
 
         /// <summary>
         /// 获取安全门设备参数DTO
         /// </summary>
-        public static DeviceProDTO GetSafetyDoorDeviceProDTO(CommonConveyorLine Commonstacker,
-            string SCAddress,
+        public static DeviceProDTO GetSafetyDoorDeviceProDTO(CommonConveyorLine conveyorLine,
+            string deviceChildCode,
             string DeviceProParamName,
             string DeviceProParamType)
         {
             // A match needs the child code, parameter name and parameter type all to agree. The
             // first match wins, and no match gives null.
-            return Commonstacker.DeviceProDTOs.FirstOrDefault(x => x.DeviceChildCode == SCAddress
+            return conveyorLine.DeviceProDTOs.FirstOrDefault(x => x.DeviceChildCode == deviceChildCode
             && x.DeviceProParamName == DeviceProParamName && x.DeviceProParamType == DeviceProParamType);
         }
 

@@ -45,11 +45,11 @@ namespace DalreVan
             int taskState = task.TaskState;
             // A row recorded while the task is suspended is not normal, so recovery skips it.
             flag = taskState != (int)TaskInStatusEnum.InPending && taskState != (int)TaskOutStatusEnum.OutPending;
-            int taskType= task.RGVTaskType;
+            int rgvTaskType = task.RGVTaskType;
             // The state label comes from whichever status enum, outbound or inbound, defines the
             // state.
             string taskstateRemark = GetEnumDescription(taskState);
-            string taskRemark= GetEnumDescription2(taskType);
+            string rgvTaskTypeRemark = GetRGVTaskTypeDescription(rgvTaskType);
             Dt_TaskExecuteDetail taskExecuteDetail = new Dt_TaskExecuteDetail
             {
                 IsManual = App.User.UserId > 0,
@@ -61,9 +61,9 @@ namespace DalreVan
                 CurrentAddress = task.CurrentAddress,
                 NextAddress = task.NextAddress,
                 Roadway = task.Roadway,
-                RGVTaskType = taskType,
+                RGVTaskType = rgvTaskType,
                 TaskStateremark = taskstateRemark,
-                RGVTaskTyperemark = taskRemark
+                RGVTaskTyperemark = rgvTaskTypeRemark
             };
             BaseDal.AddData(taskExecuteDetail);
         }
@@ -92,7 +92,7 @@ namespace DalreVan
                     int taskNum = task.TaskNum;
                     int taskState = task.TaskState;
                     //判断是不是异常任务 是True 否false
-                    if (!int.TryParse(Enum.Parse<TaskOutStatusEnum>(taskState.ToString()).ToString(), out int type))
+                    if (!int.TryParse(Enum.Parse<TaskOutStatusEnum>(taskState.ToString()).ToString(), out _))
                     {
                         if (taskState > (int)TaskOutStatusEnum.OutFinish)
                         {
@@ -101,7 +101,7 @@ namespace DalreVan
                     }
                     else
                     {
-                        int.TryParse(Enum.Parse<TaskInStatusEnum>(taskState.ToString()).ToString(), out type);
+                        int.TryParse(Enum.Parse<TaskInStatusEnum>(taskState.ToString()).ToString(), out _);
                     }
                     Dt_TaskExecuteDetail taskExecuteDetail = new Dt_TaskExecuteDetail
                     {
@@ -173,7 +173,7 @@ namespace DalreVan
                     // into digits, and the checks below rely on that.
                     TaskOutboundTypeEnum taskTypeEnum = Enum.Parse<TaskOutboundTypeEnum>(taskType.ToString());
                     //获取正常状态
-                    if (!int.TryParse(taskTypeEnum.ToString(), out int type))
+                    if (!int.TryParse(taskTypeEnum.ToString(), out _))
                     {
                         // Only states up to 190 form the expected outbound sequence. The same
                         // limit marks a step as not normal in the batch method.
@@ -195,7 +195,7 @@ namespace DalreVan
                             lists.Add(lse);
                         }
                     }
-                    else if (!int.TryParse(Enum.Parse<TaskInboundTypeEnum>(taskType.ToString()).ToString(), out int tipe))
+                    else if (!int.TryParse(Enum.Parse<TaskInboundTypeEnum>(taskType.ToString()).ToString(), out _))
                     {
                         // The expected inbound sequence is made of the states up to 297.
                         stateList = Enum.GetValues(typeof(TaskInStatusEnum)).Cast<int>().Where(x => x <= (int)TaskInStatusEnum.InPending).ToList();
@@ -217,7 +217,7 @@ namespace DalreVan
                         }
                     }
                     //判断任务类型是不是正常任务
-                    else if (int.TryParse(Enum.Parse<TaskRelocationTypeEnum>(taskType.ToString()).ToString(), out int tI))
+                    else if (int.TryParse(Enum.Parse<TaskRelocationTypeEnum>(taskType.ToString()).ToString(), out _))
                     {
                         // A type that is a member of none of the three type enums ends up here.
                         // The exception is caught below and its message returned as the error.
@@ -279,11 +279,11 @@ namespace DalreVan
                {
                     // Sorting by detail id ascending returns the steps in the order they were
                     // recorded.
-                    List<Dt_TaskExecuteDetail> sys = BaseDal.QueryData(x => x.TaskNum == TaskNum, new Dictionary<string, SqlSugar.OrderByType>
+                    List<Dt_TaskExecuteDetail> details = BaseDal.QueryData(x => x.TaskNum == TaskNum, new Dictionary<string, SqlSugar.OrderByType>
                      {
                      { nameof(Dt_TaskExecuteDetail.TaskDetailId), SqlSugar.OrderByType.Asc }
                      });
-                    responseContent = WebResponseContent.Instance.OK(null, sys);
+                    responseContent = WebResponseContent.Instance.OK(null, details);
                 }
                 else
                 {
@@ -325,7 +325,7 @@ namespace DalreVan
         /// </summary>
         /// <param name="enumValue"></param>
         /// <returns></returns>
-        public string GetEnumDescription2(int enumValue)
+        public string GetRGVTaskTypeDescription(int enumValue)
         {
             Type enumType = typeof(RGVTaskTypeEnum);
             FieldInfo fieldInfo = enumType.GetFields()

@@ -37,7 +37,7 @@ namespace DalreVan
         private readonly ITaskExecuteDetailRepository _taskExecuteDetailRepository;
         private readonly ITask_HtyService _task_HtyService;
         private readonly IMapper _mapper;
-        private readonly IEquipmentStatusService _equipmentStatus;
+        private readonly IEquipmentStatusService _equipmentStatusService;
         private readonly IAgvStationService _gvStationService;
 
 
@@ -106,7 +106,7 @@ namespace DalreVan
             _task_HtyService = task_HtyService;
             _mapper = mapper;
             _routerRepository = routerRepository;
-            _equipmentStatus = equipmentStatus;
+            _equipmentStatusService = equipmentStatus;
             _gvStationService = agvStationService;
         }
 
@@ -157,8 +157,8 @@ namespace DalreVan
                         expoReverse.code = 0;
                         // The task is read back by its new number to get the database-assigned
                         // TaskId for the detail log.
-                        var tasknum = BaseDal.QueryFirst(x => x.TaskNum == Task.TaskNum);
-                        _taskExecuteDetailService.AddTaskExecuteDetail(tasknum.TaskId, "系统自动流程，创建任务");
+                        var createdTask = BaseDal.QueryFirst(x => x.TaskNum == Task.TaskNum);
+                        _taskExecuteDetailService.AddTaskExecuteDetail(createdTask.TaskId, "系统自动流程，创建任务");
                     }
                     else if (item.type == 2)
                     {
@@ -839,16 +839,16 @@ namespace DalreVan
                     {
                         Type type = EntityProperties.GetDetailType(typeof(Dt_Task));
                         string mainKey = EntityProperties.GetMainIdByDetail(typeof(Dt_Task));
-                        List<object> maintKeys = new List<object>();
+                        List<object> mainKeys = new List<object>();
                         for (int i = 0; i < keys.Length; i++)
                         {
-                            maintKeys.Add(keys[i]);
+                            mainKeys.Add(keys[i]);
                         }
 
                         BaseDal.Db.BeginTran();
-                        if (maintKeys.Count > 0)
+                        if (mainKeys.Count > 0)
                         {
-                            BaseDal.Db.Deleteable<object>().AS(type.Name).Where(mainKey + " in (@id)", new { id = maintKeys.ToArray() }).ExecuteCommandHasChange();
+                            BaseDal.Db.Deleteable<object>().AS(type.Name).Where(mainKey + " in (@id)", new { id = mainKeys.ToArray() }).ExecuteCommandHasChange();
                         }
                         if (!BaseDal.DeleteDataByIds(keys))
                         {
@@ -1397,8 +1397,8 @@ namespace DalreVan
                     expoReverse.msg = $"明和WCS接收到的参数为空，请检查";
                     return expoReverse;
                 }
-                List<EquipmentStatus> aGVStations = new List<EquipmentStatus>();
-                List<EquipmentStatus> equipmentStatuses = _equipmentStatus.GetEquipmentStatus();
+                List<EquipmentStatus> changedStatuses = new List<EquipmentStatus>();
+                List<EquipmentStatus> equipmentStatuses = _equipmentStatusService.GetEquipmentStatus();
                 foreach (var item in sCErrorStatus.data)
                 {
                     // Only equipment entries whose status actually changed are collected, and all
@@ -1408,13 +1408,13 @@ namespace DalreVan
                     if (equipmentStatus.Equipment_Status != item.errorStatus)
                     {
                         equipmentStatus.Equipment_Status = item.errorStatus;
-                        aGVStations.Add(equipmentStatus);
+                        changedStatuses.Add(equipmentStatus);
                     }
 
                 }
-                if (aGVStations.Count > 0)
+                if (changedStatuses.Count > 0)
                 {
-                    _equipmentStatus.UpdateData(aGVStations);
+                    _equipmentStatusService.UpdateData(changedStatuses);
                 }
                 expoReverse.code = 0;
                 return expoReverse;
@@ -1669,7 +1669,7 @@ namespace DalreVan
 
                 string Remark = CompletionType == 1 ? "人工手动完成" : "自动完成";
 
-                var tashhty = _task_HtyService.AddData(new Dt_Task_hty()
+                var addHtyResult = _task_HtyService.AddData(new Dt_Task_hty()
                 {
                     TaskNum = Task.TaskNum,
                     PalletCode = Task.PalletCode,
@@ -1689,7 +1689,7 @@ namespace DalreVan
                     RGVCurrentexecution=Task.RGVCurrentexecution
                 });
 
-                if (!tashhty.Status)
+                if (!addHtyResult.Status)
                 {
                     _db.Ado.RollbackTran();
                     return WebResponseContent.Instance.Error(Remark + "失败！");
@@ -1777,9 +1777,9 @@ namespace DalreVan
                 hty.CreateDate = DateTime.Now;
                 hty.RGVTaskType = Task.RGVTaskType;
                 hty.RGVCurrentexecution = Task.RGVCurrentexecution;
-                var tashhty = _task_HtyService.AddData(hty);
+                var addHtyResult = _task_HtyService.AddData(hty);
 
-                if (!tashhty.Status)
+                if (!addHtyResult.Status)
                 {
                     _db.Ado.RollbackTran();
                     return WebResponseContent.Instance.Error("取消任务失败！");

@@ -64,7 +64,7 @@ namespace DORDEBEXWCS_ITaskInfoService
         WebResponseContent GetDetailInfo(int taskNum);
         WebResponseContent GetDetailDatas(int taskNum);
         string GetEnumDescription(int enumValue);
-        string GetEnumDescription2(int enumValue);
+        string GetRGVTaskTypeDescription(int enumValue);
     }
 
     public interface IRgvOperationService : IService<Dt_Task_hty>
