@@ -1503,12 +1503,12 @@ namespace DalreVan
         {
             WebResponseContent webResponseContent = new WebResponseContent();
 
-            StkRunStatusReception txstrs = new StkRunStatusReception()
+            StkRunStatusReception request = new StkRunStatusReception()
             {
                 data = new List<StkRunStatusData>() { new StkRunStatusData() { stackerName = "ALL" } }
 
             };
-            var StkRunStatusRt = HttpHelper.Post<StkRunStatusReturns>(urlLanJianWCSAPI + LanJianStkRunStatus, txstrs, "查询堆垛机运行状态");
+            var StkRunStatusRt = HttpHelper.Post<StkRunStatusReturns>(urlLanJianWCSAPI + LanJianStkRunStatus, request, "查询堆垛机运行状态");
             if (StkRunStatusRt.code == 0)
             {
                 // Only the first entry of the reply is checked. The request asks for "ALL", and a
@@ -1536,7 +1536,7 @@ namespace DalreVan
         {
             WebResponseContent webResponseContent = new WebResponseContent();
 
-            TaskfeedbackResponse txstrs = new TaskfeedbackResponse()
+            TaskfeedbackResponse request = new TaskfeedbackResponse()
             {
                 data = new List<TaskfeedbackData>() {new TaskfeedbackData()
                 {
@@ -1548,7 +1548,7 @@ namespace DalreVan
                 } }
 
             };
-            var StkRunStatusRt = HttpHelper.Post<StkRunStatusReturns>(urlLanJianWCSAPI + LanJiantaskResult, txstrs, "任务反馈接口");
+            var StkRunStatusRt = HttpHelper.Post<StkRunStatusReturns>(urlLanJianWCSAPI + LanJiantaskResult, request, "任务反馈接口");
 
             // Both outcomes return OK. A failed upload is only visible in the message and the log,
             // so callers never see an error status from this method.
@@ -1572,7 +1572,7 @@ namespace DalreVan
         {
             WebResponseContent webResponseContent = new WebResponseContent();
 
-            TaskfeedbackResponse txstrs = new TaskfeedbackResponse()
+            TaskfeedbackResponse request = new TaskfeedbackResponse()
             {
                 data = new List<TaskfeedbackData>() {new TaskfeedbackData()
                 {
@@ -1584,7 +1584,7 @@ namespace DalreVan
                 } }
 
             };
-            var StkRunStatusRt = HttpHelper.Post<StkRunStatusReturns>(urlLanJianWCSAPI + LanJiantaskResult, txstrs, "任务反馈接口");
+            var StkRunStatusRt = HttpHelper.Post<StkRunStatusReturns>(urlLanJianWCSAPI + LanJiantaskResult, request, "任务反馈接口");
 
             if (StkRunStatusRt.code == 0)
             {
