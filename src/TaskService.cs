@@ -818,7 +818,7 @@ namespace DalreVan
             {
                 // Every task is copied to history before any delete. If the delete then fails, the
                 // history rows remain.
-                var deleteTaskList = BaseDal.QureyDataByIds(keys);
+                var deleteTaskList = BaseDal.QueryDataByIds(keys);
                 foreach (var item in deleteTaskList)
                 {                  
                     _task_HtyService.AddTaskHty(item);

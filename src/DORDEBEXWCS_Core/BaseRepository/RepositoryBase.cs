@@ -19,7 +19,7 @@ namespace DORDEBEXWCS_Core.BaseRepository
         bool UpdateData(List<TEntity> entities);
         bool DeleteData(TEntity entity);
         bool DeleteData(List<TEntity> entities);
-        List<TEntity> QureyDataByIds(object[] ids);
+        List<TEntity> QueryDataByIds(object[] ids);
         bool DeleteDataByIds(object[] ids);
     }
 
@@ -93,7 +93,7 @@ namespace DORDEBEXWCS_Core.BaseRepository
         /// <summary>
         /// Keys may arrive as JSON elements from a request body.
         /// </summary>
-        public List<TEntity> QureyDataByIds(object[] ids)
+        public List<TEntity> QueryDataByIds(object[] ids)
         {
             Type keyType = Context.Model.FindEntityType(typeof(TEntity)).FindPrimaryKey().Properties[0].ClrType;
             var entities = (ids ?? Array.Empty<object>())
@@ -105,7 +105,7 @@ namespace DORDEBEXWCS_Core.BaseRepository
 
         public bool DeleteDataByIds(object[] ids)
         {
-            List<TEntity> entities = QureyDataByIds(ids);
+            List<TEntity> entities = QueryDataByIds(ids);
             return entities.Count > 0 && DeleteData(entities);
         }
 
